@@ -9,7 +9,7 @@ namespace DraraNex.ModelExport.Core;
 // Turns the base-colour recipes of a model into PNG pictures embedded in the model, within a byte
 // budget, and keeps track of the pictures that could not be found, read or embedded.
 public sealed class TextureImages(GlbBuilder builder, IEnumerable<string> folders,
-                                   long budgetBytes = DefaultBudgetBytes)
+                                   long budgetBytes = TextureImages.DefaultBudgetBytes)
 {
     public const long DefaultBudgetBytes = 60L * 1024 * 1024;
     public const int MaxEdge = 1024;

@@ -483,8 +483,8 @@ namespace CyriTra
                 // hint.
                 if (_policy.Gated.TryGetValue(written, out var gate))
                 {
-                    if (!_consents.Contains(gate.Key)) Add("consent-required:" + gate.Key, name, gate.Value,
-                        PolicyLayer.Consent, "needs the user's acceptance (" + gate.Key + "), which this command does not carry");
+                    if (!_consents.Contains(gate.Capability)) Add("consent-required:" + gate.Capability, name, gate.Hint,
+                        PolicyLayer.Consent, "needs the user's acceptance (" + gate.Capability + "), which this command does not carry");
                     return;
                 }
                 string ns = owner.ContainingNamespace?.ToDisplayString() ?? string.Empty;

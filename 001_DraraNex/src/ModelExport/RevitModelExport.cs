@@ -143,9 +143,9 @@ internal static class RevitModelExport
     private static string RoleName(ElementRole role) => role switch
     {
         ElementRole.Anchor         => "anchor",
-        ElementRole.Site           => "site geometry",
+        ElementRole.SiteGeometry   => "site geometry",
         ElementRole.Entourage      => "entourage",
-        ElementRole.NeverInView    => "never sent",
+        ElementRole.NeverSent      => "never sent",
         _                          => "by footprint",
     };
 

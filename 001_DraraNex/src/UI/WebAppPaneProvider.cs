@@ -9,6 +9,9 @@ using DraraNex.Bridge;
 
 namespace DraraNex.UI
 {
+    /// <summary>
+    /// Dockable pane provider for the web app
+    /// </summary>
     public class WebAppPaneProvider : IDockablePaneProvider
     {
         private WebAppPane _webAppPane;

@@ -11,7 +11,7 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using RevitCapture;
+using static DraraNex.Bridge.V2.RevitCapture;
 
 namespace DraraNex.Bridge.V2;
 

@@ -59,12 +59,12 @@ partial class RevitWriteHost
         /// Holds the walk state and the writer that receives the geometry; the writer outlives the
         /// slices and is disposed on the background task.
         /// </summary>
-        public RevitModelExport.ModelWalk Walk = null!;
+        public RevitModelExport Walk = null!;
         /// <summary>
         /// Decides the step for each slice and accumulates the per-phase timings that are logged
         /// after the send.
         /// </summary>
-        public RevitModelExport.ExportSlicer Slicer = null!;
+        public ExportSlicer Slicer = null!;
         /// <summary>
         /// Keeps the collect log line to one write across all slices of the job.
         /// </summary>

@@ -61,9 +61,13 @@ namespace DraraNex.Utils
             PerType
         }
 
-        // Uploads always go to the production server; an ApiBaseUrl line in the
-        // config file is kept but not used.
-        public static string ApiBaseUrl => "https://functions.cloud.example";
+        // Uploads go to the production server; an ApiBaseUrl line in the config file is used only
+        // when it points at this machine (loopback), and is otherwise kept but not used.
+        public static string ApiBaseUrl => LoopbackApiBaseUrl(_configuredApiBaseUrl) ?? "https://functions.cloud.example";
+
+        private static string LoopbackApiBaseUrl(string configured) =>
+            Uri.TryCreate(configured?.Trim(), UriKind.Absolute, out var uri) && uri.IsLoopback
+                && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) ? uri.ToString().TrimEnd('/') : null;
         /// <summary>
         /// Raw text of the ApiBaseUrl line, or null when the file has none. It is used only to
         /// write the line back and to decide on the warning.
@@ -241,7 +245,7 @@ namespace DraraNex.Utils
         // Shared by SaveToFile and CreateDefaultConfig, both of which write the
         // same account of ApiBaseUrl and nowhere else.
         private const string ApiBaseUrlDocumentation =
-            "# ApiBaseUrl is ignored by this production build: it always uploads to https://functions.cloud.example.\r\n";
+            "# ApiBaseUrl is used only when it points at this machine (loopback); otherwise uploads go to https://functions.cloud.example.\r\n";
 
         private const string ModelScopeDocumentation =
             "# What Extract 3D Model sends. Leave these unset for the defaults: the building\r\n" +
@@ -305,7 +309,7 @@ namespace DraraNex.Utils
 
             // By this point the whole file has been read, so a warning is issued even if the
             // ApiBaseUrl line came before LogLevel.
-            if (!string.IsNullOrWhiteSpace(_configuredApiBaseUrl) && !_ignoredApiBaseUrlLogged)
+            if (!string.IsNullOrWhiteSpace(_configuredApiBaseUrl) && LoopbackApiBaseUrl(_configuredApiBaseUrl) == null && !_ignoredApiBaseUrlLogged)
             {
                 // Logger.Log is gated by CurrentLogLevel, which the line just parsed
                 // may still have changed, so a Log here could be silently dropped.

@@ -1,0 +1,106 @@
+using Autodesk.Revit.DB;
+using DraraNex.ExampleHost;
+using DraraNex.ModelExport;
+using DraraNex.ModelExport.Core;
+using DraraNex.Stubs;
+using DraraNex.Utils;
+using Xunit;
+
+namespace DraraNex.Tests;
+
+/// <summary>
+/// Extract 3D Model: the view is exported through RevitModelExport and sent through ModelSender
+/// to the upload server stand-in, as the example host joins them. One class, so the runs that
+/// point PluginConfig at a server do not overlap.
+/// </summary>
+public class ModelSendJobTests : IDisposable
+{
+    private readonly string _uploads = Path.Combine(Path.GetTempPath(), "draranex-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly string? _config = File.Exists(PluginConfig.ConfigFilePath) ? File.ReadAllText(PluginConfig.ConfigFilePath) : null;
+
+    public void Dispose()
+    {
+        if (_config is null) File.Delete(PluginConfig.ConfigFilePath); else File.WriteAllText(PluginConfig.ConfigFilePath, _config);
+        PluginConfig.Reload();
+        if (Directory.Exists(_uploads)) Directory.Delete(_uploads, true);
+    }
+
+    [Fact]
+    public async Task Send_uploads_the_exported_glb_and_confirms_it()
+    {
+        using var server = new UploadServer(_uploads, "tok");
+        Program.PointApiAtThisMachine(server.BaseUrl);
+        var pane = new HostPane();
+
+        await Send.Sender(pane, new HostToken("tok", null)).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
+
+        var id = Assert.Single(server.Confirmed);
+        var stored = File.ReadAllBytes(server.StoredPath(id));
+        Assert.Equal("glTF", System.Text.Encoding.ASCII.GetString(stored, 0, 4));
+        Assert.True(UploadServer.MeshCount(stored) > 0);
+        Assert.Equal("extractionComplete", pane.Posts[^1].Action);
+    }
+
+    [Fact]
+    public async Task A_rejected_token_is_refreshed_once_and_the_send_goes_on()
+    {
+        using var server = new UploadServer(_uploads, "fresh");
+        Program.PointApiAtThisMachine(server.BaseUrl);
+
+        await Send.Sender(new HostPane(), new HostToken("stale", "fresh")).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
+
+        Assert.Single(server.Confirmed);
+        Assert.Equal(4, server.Requests.Count); // begin refused, begin, PUT, confirm
+    }
+
+    [Fact]
+    public async Task Without_a_token_or_a_3D_view_nothing_is_sent_and_the_pane_hears_why()
+    {
+        using var server = new UploadServer(_uploads, "tok");
+        Program.PointApiAtThisMachine(server.BaseUrl);
+        var unsigned = new HostPane();
+        var flat = new HostPane();
+
+        await Send.Sender(unsigned, new HostToken(null, null)).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
+        await Send.Sender(flat, new HostToken("tok", null)).Start(Send.Request(null));
+
+        Assert.Contains("sign in", unsigned.Posts.Single().Data["error"]!.ToString());
+        Assert.Contains("3D view", flat.Posts.Single().Data["error"]!.ToString());
+        Assert.Empty(server.Requests);
+    }
+
+    [Fact]
+    public void Only_a_loopback_ApiBaseUrl_setting_moves_the_upload_away_from_production()
+    {
+        Program.PointApiAtThisMachine("https://elsewhere.example.org");
+        var production = PluginConfig.ApiBaseUrl;
+        Program.PointApiAtThisMachine("http://localhost:5055/");
+
+        Assert.Equal("https://functions.cloud.example", production);
+        Assert.Equal("http://localhost:5055", PluginConfig.ApiBaseUrl);
+    }
+
+    [Fact]
+    public void Export_keeps_the_building_and_drops_entourage_unless_asked()
+    {
+        var view = (View3D)StandInModel.Open().ActiveView;
+
+        var scoped = RevitModelExport.Export(view, PluginConfig.DefaultModelLevelOfDetail, new ScopeOptions());
+        var everything = RevitModelExport.Export(view, PluginConfig.DefaultModelLevelOfDetail, new ScopeOptions { ExcludeEntourage = false, BuildingOnly = false });
+
+        Assert.Equal(6 * 12, scoped.Glb!.Stats.TriangleCount);
+        Assert.Equal(7 * 12, everything.Glb!.Stats.TriangleCount);
+    }
+
+    [Fact]
+    public void An_empty_view_gives_no_glb()
+    {
+        var doc = new Document("Empty");
+        var view = doc.Add(new View3D());
+
+        var outcome = RevitModelExport.Export(view, PluginConfig.DefaultModelLevelOfDetail, new ScopeOptions());
+
+        Assert.Null(outcome.Glb);
+        Assert.Equal(0, outcome.PolymeshCount);
+    }
+}

@@ -81,15 +81,20 @@ public class ModelSendJobTests : IDisposable
     }
 
     [Fact]
-    public void Export_keeps_the_building_and_drops_entourage_unless_asked()
+    public void Export_keeps_the_building_footprint_and_drops_what_lies_outside_or_is_entourage()
     {
-        var view = (View3D)StandInModel.Open().ActiveView;
+        var doc = StandInModel.Open();
+        StandInModel.Box(doc, "Cabinet", BuiltInCategory.OST_GenericModel, null, 5, 5, 0, 7, 7, 3);
+        StandInModel.Box(doc, "Shed far away", BuiltInCategory.OST_GenericModel, null, 200, 200, 0, 210, 210, 8);
+        var view = (View3D)doc.ActiveView;
 
         var scoped = RevitModelExport.Export(view, PluginConfig.DefaultModelLevelOfDetail, new ScopeOptions());
+        var unscoped = RevitModelExport.Export(view, PluginConfig.DefaultModelLevelOfDetail, new ScopeOptions { BuildingOnly = false });
         var everything = RevitModelExport.Export(view, PluginConfig.DefaultModelLevelOfDetail, new ScopeOptions { ExcludeEntourage = false, BuildingOnly = false });
 
-        Assert.Equal(6 * 12, scoped.Glb!.Stats.TriangleCount);
-        Assert.Equal(7 * 12, everything.Glb!.Stats.TriangleCount);
+        Assert.Equal(7 * 12, scoped.Glb!.Stats.TriangleCount);      // building and the cabinet inside it
+        Assert.Equal(8 * 12, unscoped.Glb!.Stats.TriangleCount);    // and the shed; the tree is entourage
+        Assert.Equal(9 * 12, everything.Glb!.Stats.TriangleCount);
     }
 
     [Fact]

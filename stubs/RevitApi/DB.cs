@@ -41,6 +41,7 @@ namespace Autodesk.Revit.DB
         public static XYZ operator +(XYZ a, XYZ b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator *(XYZ a, double f) => new(a.X * f, a.Y * f, a.Z * f);
+        public static XYZ operator /(XYZ a, double f) => new(a.X / f, a.Y / f, a.Z / f);
         public override string ToString() => $"({X}, {Y}, {Z})";
     }
 

@@ -134,6 +134,24 @@ namespace Autodesk.Revit.DB
             return _elements.Remove(id.Value) ? new List<ElementId> { id } : new List<ElementId>();
         }
         public void Regenerate() { }
+        /// <summary>Loads a family file (.rfa) by path: the family is named after the file and gets one type of that name.</summary>
+        public bool LoadFamily(string path, out Family family)
+        {
+            family = null;
+            if (!File.Exists(path)) return false;
+            family = Add(new Family { Name = Path.GetFileNameWithoutExtension(path) });
+            Add(new FamilySymbol { Name = family.Name, Family = family });
+            return true;
+        }
+        public bool LoadFamilySymbol(string path, string typeName, out FamilySymbol symbol)
+        {
+            symbol = null;
+            if (!File.Exists(path) || !File.ReadAllLines(path).Contains(typeName)) return false;
+            var family = Elements.OfType<Family>().FirstOrDefault(f => f.Name == Path.GetFileNameWithoutExtension(path))
+                ?? Add(new Family { Name = Path.GetFileNameWithoutExtension(path) });
+            symbol = Add(new FamilySymbol { Name = typeName, Family = family });
+            return true;
+        }
         public bool Equals(Document other) => ReferenceEquals(this, other);
         public void Save() { IsModified = false; }
         public void Save(SaveOptions options) => Save();
@@ -177,6 +195,7 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
         public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
         public bool HasStarted() => Status == TransactionStatus.Started;
+        public TransactionStatus GetStatus() => Status;
         public FailureHandlingOptions GetFailureHandlingOptions() => _options;
         public void SetFailureHandlingOptions(FailureHandlingOptions o) => _options = o;
         public TransactionStatus Start()

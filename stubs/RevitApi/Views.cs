@@ -68,6 +68,8 @@ namespace Autodesk.Revit.DB
     }
 
     public class ViewPlan : View { }
+    public class ViewSchedule : View { public ViewSchedule() { ViewType = ViewType.Schedule; } }
+    public class ViewDrafting : View { public ViewDrafting() { ViewType = ViewType.DraftingView; } }
     public class ViewSheet : View { public ViewSheet() { ViewType = ViewType.DrawingSheet; } public string SheetNumber { get; set; } = ""; }
     public class ViewFamilyType : ElementType { public ViewFamily ViewFamily { get; set; } }
 

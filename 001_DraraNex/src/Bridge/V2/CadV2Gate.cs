@@ -90,7 +90,7 @@ public sealed class CadV2Ledger
         {
             var entry = _entries[_order[_trimmedUpTo]];
             if (entry.Outcome?.Output != null)
-                entry.Outcome = entry.Outcome.With(output: null, outputTruncated: true);
+                entry.Outcome = entry.Outcome.With(dropOutput: true);
             _trimmedUpTo++;
         }
     }

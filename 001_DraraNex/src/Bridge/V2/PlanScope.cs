@@ -140,9 +140,9 @@ public static class PlanScope
         // The ledger holds only permanent creations, from this plan and from each from_plans plan,
         // plus this write's creations and view-owned dependents. Everything in it may be both
         // modified and deleted.
-        var ledger = record.Created(documentId, planId, resolve, permanentOnly: true);
+        var ledger = record.Created(documentId, planId, resolve, underGate: true);
         foreach (var peer in scope.FromPlans)
-            ledger.UnionWith(record.Created(documentId, peer, resolve, permanentOnly: true));
+            ledger.UnionWith(record.Created(documentId, peer, resolve, underGate: true));
         ledger.UnionWith(createdByThisWrite);
         if (viewDependents is not null) ledger.UnionWith(viewDependents);
         // Modify-only ids start from the resolved modify ids and gain the permanent creations of
@@ -151,7 +151,7 @@ public static class PlanScope
         var modifyOnly = new HashSet<string>(resolvedModifyIds, StringComparer.Ordinal);
         foreach (var peer in scope.ModifyPlans)
             if (!string.Equals(peer, planId, StringComparison.Ordinal))
-                modifyOnly.UnionWith(record.Created(documentId, peer, resolve, permanentOnly: true));
+                modifyOnly.UnionWith(record.Created(documentId, peer, resolve, underGate: true));
         // Explicit is kept apart from Ledger because ExplicitDeletedAncestor accepts only
         // ancestors the scope names by id or category, not ones the ledger holds.
         return new Sets

@@ -378,9 +378,9 @@ namespace DraraNex.Bridge.V2
                 ?? throw new InvalidOperationException("ExportImage wrote " + Path.GetFileName(written) + ", which is neither PNG nor JPEG");
             // A mismatch raises rather than returning bytes in a format the caller did not ask
             // for.
-            if (info.format != format)
-                throw new InvalidOperationException("ExportImage wrote " + info.format + ", asked " + format);
-            return new Image { Bytes = bytes, Format = info.format, Width = info.w, Height = info.h };
+            if (info.Format != format)
+                throw new InvalidOperationException("ExportImage wrote " + info.Format + ", asked " + format);
+            return new Image { Bytes = bytes, Format = info.Format, Width = info.WidthPixels, Height = info.HeightPixels };
         }
     }
 }

@@ -572,13 +572,6 @@ namespace DraraNex.Bridge.V2
         /// </summary>
         public static ReceiptPayload RestoreReceipt(string commandId, string snapshotId, string own, string restorePath, string ondiskPath, LostEdits lost, bool atOwn, string saveError, string saveRefusal, bool restoreKept, long durationMs)
         {
-            ReceiptPayload receipt = new ReceiptPayload
-            {
-                CommandId = commandId,
-                Kind = "restore_snapshot",
-                Status = "succeeded"
-            };
-
             string message;
             if (atOwn)
             {
@@ -596,12 +589,17 @@ namespace DraraNex.Bridge.V2
                 message = $"The model was returned to snapshot {snapshotId}, but it was not saved to its own path: {saveRefusal}. Nothing at {own} was touched. The edits made since the snapshot were discarded with the closed document. The model is open from the restore copy at {restorePath}, which is kept. Save the model where you want it. Send cad.hello for the reopened document.";
             }
 
-            receipt.Message = message;
-            receipt.DurationMs = durationMs;
-            receipt.Restored = new RestoredInfo(snapshotId, atOwn);
-            receipt.LostEdits = lost;
-            receipt.DocumentChanged = true;
-            return receipt;
+            return new ReceiptPayload
+            {
+                CommandId = commandId,
+                Kind = "restore_snapshot",
+                Status = "succeeded",
+                Message = message,
+                DurationMs = durationMs,
+                Restored = new RestoredInfo(snapshotId, atOwn),
+                LostEdits = lost,
+                DocumentChanged = true,
+            };
         }
 
         /// <summary>

@@ -18,7 +18,6 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using DraraNex.Analysis;
 using DraraNex.Utils;
 
 namespace DraraNex.Bridge.V2;

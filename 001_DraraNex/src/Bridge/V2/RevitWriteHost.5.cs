@@ -3,10 +3,6 @@ using System.Diagnostics;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
-using DraraNex.Bridge.V2.Snapshots;
-using DraraNex.Revit.UI;
-using DraraNex.Compliance;
-using DraraNex.Compliance.Tamper;
 using DraraNex.UI;
 using DraraNex.Utils;
 

@@ -15,7 +15,6 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
-using DraraNex.Panel;
 using DraraNex.Utils;
 
 namespace DraraNex.Bridge.V2;

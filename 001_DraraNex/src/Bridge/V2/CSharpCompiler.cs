@@ -1,0 +1,82 @@
+/*
+ * Compiles a page's C# snippet with Roslyn and runs the image. Compile wraps the code as the body
+ * of one static method whose parameters the profile names, screens it (CSharpScreen's syntax and
+ * semantic passes, then the host policy when the profile carries one) and emits it; a snippet the
+ * compiler or the screen refuses comes back with COMPILE_ERROR and no image. Run loads the image
+ * into a collectible context, calls the method with the host's arguments, hands its value to the
+ * caller, and answers RUNTIME_ERROR for a throw and TIME_BUDGET for a run that outlasted its budget.
+ */
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.Loader;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+
+namespace DraraNex.Bridge.V2;
+
+public static class CSharpCompiler
+{
+    private const string ClassName = "__Snippet";
+    private const string MethodName = "__Run";
+
+    public static CompileResult Compile(string code, CodeProfile profile, IEnumerable<string> consents, CyriTra.PolicyMode? policyMode)
+    {
+        var clock = Stopwatch.StartNew();
+        var prefix = string.Concat(profile.Usings.Select(u => $"using {u};\n")) + profile.HelperTypes +
+            $"public static class {ClassName} {{\n{profile.HelperMethods}  public static object {MethodName}({profile.Parameters}) {{\n{{\n";
+        var source = prefix + code + "\n}\n    return null;\n  }\n}\n";
+        var codeLine = prefix.Count(c => c == '\n');
+        var tree = CSharpSyntaxTree.ParseText(source, new CSharpParseOptions(LanguageVersion.Latest));
+        var compilation = CSharpCompilation.Create("snippet-" + Guid.NewGuid().ToString("N"), new[] { tree },
+            profile.ReferencePaths.Where(File.Exists).Distinct().Select(p => MetadataReference.CreateFromFile(p)),
+            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, nullableContextOptions: NullableContextOptions.Disable));
+
+        var errors = compilation.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error).Take(5).ToList();
+        if (errors.Count > 0)
+            return Refused(string.Join("; ", errors.Select(d => $"line {d.Location.GetLineSpan().StartLinePosition.Line - codeLine + 1}: {d.GetMessage()}")), new ScreenResult(false, []), clock);
+
+        var body = tree.GetRoot().DescendantNodes().OfType<MethodDeclarationSyntax>().Single(m => m.Identifier.Text == MethodName).Body!;
+        var model = compilation.GetSemanticModel(tree);
+        var findings = CSharpScreen.ScreenSyntax(body).Concat(CSharpScreen.ScreenSemantics(body, model)).ToList();
+        if (profile.Policy is { } policy)
+        {
+            var verdict = CyriTra.CodePolicy.Check(body, model, policy, consents, policyMode ?? policy.Mode);
+            findings.AddRange(verdict.Refusals.Select(f => new ScreenFinding(f.Rule, f.Match)));
+        }
+        var screen = new ScreenResult(findings.Count > 0, findings);
+        if (screen.Blocked)
+            return Refused("the screen refused: " + string.Join("; ", findings.Take(5).Select(f => f.Rule + " (" + f.Match + ")")), screen, clock);
+
+        using var image = new MemoryStream();
+        var emitted = compilation.Emit(image);
+        if (!emitted.Success)
+            return Refused(string.Join("; ", emitted.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error).Take(5).Select(d => d.GetMessage())), screen, clock);
+        return new CompileResult { Image = image.ToArray(), CompileMs = clock.ElapsedMilliseconds, Screen = screen, Facts = CSharpScreen.Facts(body, model) };
+    }
+
+    private static CompileResult Refused(string message, ScreenResult screen, Stopwatch clock) =>
+        new() { ReasonCode = "COMPILE_ERROR", Message = message, Screen = screen, CompileMs = clock.ElapsedMilliseconds };
+
+    public static RunResult Run(byte[]? image, object?[] args, int budgetMs, Action<object?> result)
+    {
+        if (image is null) return new RunResult { ReasonCode = "INTERNAL", Message = "there is no compiled image to run" };
+        var context = new AssemblyLoadContext("snippet", isCollectible: true);
+        var clock = Stopwatch.StartNew();
+        try
+        {
+            var method = context.LoadFromStream(new MemoryStream(image)).GetType(ClassName)!.GetMethod(MethodName)!;
+            object? value;
+            try { value = method.Invoke(null, args); }
+            catch (TargetInvocationException ex) when (ex.InnerException is not null)
+            {
+                return new RunResult { ReasonCode = "RUNTIME_ERROR", Message = ex.InnerException.GetType().Name + ": " + ex.InnerException.Message, ElapsedMs = clock.ElapsedMilliseconds };
+            }
+            if (budgetMs > 0 && clock.ElapsedMilliseconds > budgetMs)
+                return new RunResult { ReasonCode = "TIME_BUDGET", Message = $"the code ran {clock.ElapsedMilliseconds} ms; the budget is {budgetMs} ms", ElapsedMs = clock.ElapsedMilliseconds };
+            result(value);
+            return new RunResult { Value = value, ElapsedMs = clock.ElapsedMilliseconds };
+        }
+        finally { context.Unload(); }
+    }
+}

@@ -57,6 +57,16 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => ElementId.InvalidElementId;
         public IList<ElementId> GetDependentElements(ElementFilter filter) =>
             Document?.Elements.Where(e => e.OwnerViewId == Id && (filter == null || filter.Passes(e))).Select(e => e.Id).ToList() ?? new List<ElementId>();
+        /// <summary>The element's geometry: its triangles as one mesh under its material.</summary>
+        public GeometryElement get_Geometry(Options options)
+        {
+            if (Triangles.Count == 0) return null;
+            var mesh = new Mesh { MaterialElementId = MaterialId };
+            foreach (var t in Triangles) foreach (var p in t) mesh.Vertices.Add(p);
+            var geometry = new GeometryElement();
+            geometry.Objects.Add(mesh);
+            return geometry;
+        }
         public ICollection<ElementId> GetMaterialIds(bool paintMaterials) => MaterialId == ElementId.InvalidElementId ? new List<ElementId>() : new List<ElementId> { MaterialId };
     }
 
@@ -69,7 +79,13 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Element { public FamilySymbol Symbol { get; set; } }
     public class RevitLinkInstance : Element { public Document GetLinkDocument() => null; public Transform GetTotalTransform() => Transform.Identity; }
     public class ProjectInfo : Element { }
-    public class SiteLocation : Element { public double Latitude { get; set; } public double Longitude { get; set; } }
+    public class SiteLocation : Element { public double Latitude { get; set; } public double Longitude { get; set; } public string PlaceName { get; set; } = ""; }
+    public class ProjectPosition { public double Angle { get; set; } }
+    public class ProjectLocation : Element
+    {
+        public ProjectPosition Position { get; set; } = new();
+        public ProjectPosition GetProjectPosition(XYZ point) => Position;
+    }
     public class Dimension : Element { }
     public class BasePoint : Element
     {
@@ -109,6 +125,7 @@ namespace Autodesk.Revit.DB
         public Guid DocumentId { get; } = Guid.NewGuid();
         public ProjectInfo ProjectInformation { get; }
         public SiteLocation SiteLocation { get; set; }
+        public ProjectLocation ActiveProjectLocation { get; set; }
         public View ActiveView { get; set; }
         public ApplicationServices.Application Application { get; set; } = new();
         public IEnumerable<Element> Elements => _elements.Values;

@@ -30,7 +30,12 @@ namespace Autodesk.Revit.DB
     public class PointNode : RenderNode { }
     public class LineSegment { }
     public class PolylineSegments { }
-    public class Face : GeometryObject { }
+    public class Face : GeometryObject
+    {
+        public Mesh Mesh { get; set; } = new();
+        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+        public Mesh Triangulate(double levelOfDetail) => Mesh;
+    }
 
     public struct PolymeshFacet
     {

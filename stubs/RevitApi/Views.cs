@@ -73,12 +73,43 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View { public ViewSheet() { ViewType = ViewType.DrawingSheet; } public string SheetNumber { get; set; } = ""; }
     public class ViewFamilyType : ElementType { public ViewFamily ViewFamily { get; set; } }
 
-    public class GeometryObject { public bool IsElementGeometry => true; }
+    public class GeometryObject
+    {
+        public bool IsElementGeometry => true;
+        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    /// <summary>Triangles by vertex: three vertices each, in order.</summary>
     public class Mesh : GeometryObject
     {
         public IList<XYZ> Vertices { get; } = new List<XYZ>();
         public int NumTriangles => Vertices.Count / 3;
+        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+        public MeshTriangle get_Triangle(int index) => new(index * 3);
     }
+    public class MeshTriangle
+    {
+        private readonly int _first;
+        public MeshTriangle(int first) { _first = first; }
+        public uint get_Index(int corner) => (uint)(_first + corner);
+    }
+
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    {
+        public List<GeometryObject> Objects { get; } = new();
+        public IEnumerator<GeometryObject> GetEnumerator() => Objects.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+    public class GeometryInstance : GeometryObject
+    {
+        public GeometryElement Geometry { get; set; } = new();
+        public Transform Transform { get; set; } = Transform.Identity;
+        public GeometryElement GetInstanceGeometry() => Geometry;
+    }
+    public class Solid : GeometryObject { public FaceArray Faces { get; } = new(); }
+    public class FaceArray : List<Face> { public int Size => Count; }
+    public class GraphicsStyle : Element { public Category GraphicsStyleCategory { get; set; } }
+    public class Group : Element { }
 
     public class Options
     {

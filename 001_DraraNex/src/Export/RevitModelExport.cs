@@ -318,7 +318,7 @@ internal sealed class RevitModelExport : IExportWork
             // The category material is the first fallback, used when neither a face nor its solid
             // or mesh has a material.
             var fallback = element.Category?.Material?.Id;
-            var geometry = _walker.Native("get_Geometry", () => element.get_Geometry(source.Options), required: true);
+            var geometry = _walker.Native("get_Geometry", () => element.get_Geometry(source.Options), element: true);
             if (geometry is null) return false;
 
             // Elements counts only elements whose geometry was obtained and handed to the walker.
@@ -348,7 +348,7 @@ internal sealed class RevitModelExport : IExportWork
             // The solid's style material replaces the inherited fallback for its faces; if the
             // style gives none, the element's fallback carries on.
             Ctx next = ctx with { Fallback = StyleMaterial(ctx.Source, solid.GraphicsStyleId) ?? ctx.Fallback };
-            return Opened<GeometryObject, Ctx>.Walk(faces.Cast<GeometryObject>(), next, solid, faces);
+            return Opened<GeometryObject, Ctx>.Walk(faces.Cast<GeometryObject>(), next, solid);
         }
 
         // A face is triangulated; its own material wins over the fallback.
@@ -357,7 +357,7 @@ internal sealed class RevitModelExport : IExportWork
             Mesh? mesh;
             try
             {
-                mesh = _walker.Native("Face.Triangulate", () => face.Triangulate(LevelOfDetail), required: true);
+                mesh = _walker.Native("Face.Triangulate", () => face.Triangulate(LevelOfDetail), element: true);
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
@@ -390,7 +390,7 @@ internal sealed class RevitModelExport : IExportWork
             GeometryElement? inside;
             try
             {
-                inside = _walker.Native("GetInstanceGeometry", () => instance.GetInstanceGeometry(), required: true);
+                inside = _walker.Native("GetInstanceGeometry", () => instance.GetInstanceGeometry(), element: true);
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
@@ -399,7 +399,7 @@ internal sealed class RevitModelExport : IExportWork
             }
 
             // A null instance geometry yields nothing and is not counted as skipped.
-            return inside is null ? Opened<GeometryObject, Ctx>.Nothing : Opened<GeometryObject, Ctx>.Walk(inside, ctx, transform: instance);
+            return inside is null ? Opened<GeometryObject, Ctx>.Nothing : Opened<GeometryObject, Ctx>.Walk(inside, ctx, owner: instance);
         }
 
         if (node is GeometryElement element) return Opened<GeometryObject, Ctx>.Walk(element, ctx);
@@ -409,8 +409,8 @@ internal sealed class RevitModelExport : IExportWork
 
     private RevitMesh Adapt(Mesh mesh, Transform? transform, Face? owner)
         => new(mesh,
-               _walker.Native("Mesh.Vertices", () => mesh.Vertices, required: true)!,
-               _walker.Native("Mesh.NumTriangles", () => mesh.NumTriangles, required: true),
+               _walker.Native("Mesh.Vertices", () => mesh.Vertices, element: true)!,
+               _walker.Native("Mesh.NumTriangles", () => mesh.NumTriangles, element: true),
                transform,
                owner);
 

@@ -1,0 +1,13 @@
+/*
+ * The export_model rules shared by the walk and the write host.
+ */
+using DraraNex.ModelExport.Core;
+
+namespace DraraNex.Bridge.V2;
+
+public static partial class CadV2Export
+{
+    /// <summary>Terrain and site categories, by built-in name, that an exported model leaves out.</summary>
+    public static bool Excluded(string builtInCategoryName) =>
+        ElementRoles.Of(builtInCategoryName) == ElementRole.SiteGeometry;
+}

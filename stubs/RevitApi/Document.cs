@@ -294,7 +294,8 @@ namespace Autodesk.Revit.ApplicationServices
         public string SubVersionNumber { get; set; } = "2025.0";
         public string VersionBuild { get; set; } = "25.0.0.0";
         public string Username { get; set; } = Environment.UserName;
-        public IDictionary<string, string> GetLibraryPaths() => new Dictionary<string, string>();
+        public Dictionary<string, string> LibraryPaths { get; } = new();
+        public IDictionary<string, string> GetLibraryPaths() => LibraryPaths;
     }
     public class ControlledApplication : Application { }
 }

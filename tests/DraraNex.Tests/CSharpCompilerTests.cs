@@ -38,4 +38,25 @@ public class CSharpCompilerTests
         Assert.StartsWith("line 1:", broken.Message);
         Assert.Equal("RUNTIME_ERROR", run.ReasonCode);
     }
+
+    [Fact]
+    public void Library_families_are_found_for_any_plan_and_loaded_only_with_the_users_consent()
+    {
+        var library = Directory.CreateTempSubdirectory("draranex-library").FullName;
+        File.WriteAllText(Path.Combine(library, "Desk.rfa"), "Desk");
+        var doc = StandInModel.Open();
+        doc.Application.LibraryPaths["Furniture"] = library;
+        var code = "var found = FindLibraryFamilies(\"desk\"); return found.Count + \" \" + LoadLibraryFamily(found[0]).Name;";
+        var compiled = CSharpCompiler.Compile(code, Revit, [], null);
+        string? loaded = null;
+
+        var refused = CSharpCompiler.Run(compiled.Image, [doc, null], 5000, _ => { }, compiled.Pdb, RevitLibraryFamilies.Hooks(doc, []));
+        var allowed = CSharpCompiler.Run(compiled.Image, [doc, null], 5000, v => loaded = (string?)v, compiled.Pdb,
+            RevitLibraryFamilies.Hooks(doc, [RevitLibraryFamilies.Capability]));
+
+        Assert.Equal("RUNTIME_ERROR", refused.ReasonCode);
+        Assert.Contains("not available", refused.Message);
+        Assert.True(allowed.Ok, allowed.Message);
+        Assert.Equal("1 Desk", loaded);
+    }
 }

@@ -3,8 +3,9 @@
  * of one static method whose parameters the profile names, screens it (CSharpScreen's syntax and
  * semantic passes, then the host policy when the profile carries one) and emits it; a snippet the
  * compiler or the screen refuses comes back with COMPILE_ERROR and no image. Run loads the image
- * into a collectible context, calls the method with the host's arguments, hands its value to the
- * caller, and answers RUNTIME_ERROR for a throw and TIME_BUDGET for a run that outlasted its budget.
+ * into a collectible context (with its symbols, when given), sets the library helpers' hooks, calls
+ * the method with the host's arguments, hands its value to the caller, and answers RUNTIME_ERROR
+ * for a throw and TIME_BUDGET for a run that outlasted its budget.
  */
 using System.Diagnostics;
 using System.Reflection;
@@ -49,23 +50,31 @@ public static class CSharpCompiler
             return Refused("the screen refused: " + string.Join("; ", findings.Take(5).Select(f => f.Rule + " (" + f.Match + ")")), screen, clock);
 
         using var image = new MemoryStream();
-        var emitted = compilation.Emit(image);
+        using var pdb = new MemoryStream();
+        var emitted = compilation.Emit(image, pdb, options: new Microsoft.CodeAnalysis.Emit.EmitOptions(debugInformationFormat: Microsoft.CodeAnalysis.Emit.DebugInformationFormat.PortablePdb));
         if (!emitted.Success)
             return Refused(string.Join("; ", emitted.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error).Take(5).Select(d => d.GetMessage())), screen, clock);
-        return new CompileResult { Image = image.ToArray(), CompileMs = clock.ElapsedMilliseconds, Screen = screen, Facts = CSharpScreen.Facts(body, model) };
+        return new CompileResult { Image = image.ToArray(), Pdb = pdb.ToArray(), CompileMs = clock.ElapsedMilliseconds, Screen = screen, Facts = CSharpScreen.Facts(body, model) };
     }
 
     private static CompileResult Refused(string message, ScreenResult screen, Stopwatch clock) =>
         new() { ReasonCode = "COMPILE_ERROR", Message = message, Screen = screen, CompileMs = clock.ElapsedMilliseconds };
 
-    public static RunResult Run(byte[]? image, object?[] args, int budgetMs, Action<object?> result)
+    public static RunResult Run(byte[]? image, object?[] args, int budgetMs, Action<object?> result,
+        byte[]? pdb = null, IReadOnlyDictionary<string, Delegate>? hooks = null)
     {
         if (image is null) return new RunResult { ReasonCode = "INTERNAL", Message = "there is no compiled image to run" };
         var context = new AssemblyLoadContext("snippet", isCollectible: true);
         var clock = Stopwatch.StartNew();
         try
         {
-            var method = context.LoadFromStream(new MemoryStream(image)).GetType(ClassName)!.GetMethod(MethodName)!;
+            var assembly = pdb is null ? context.LoadFromStream(new MemoryStream(image)) : context.LoadFromStream(new MemoryStream(image), new MemoryStream(pdb));
+            // The helpers read these delegates; a hook that is not handed over stays null, and its
+            // helper says it is not available in this command.
+            var library = assembly.GetType("__Library");
+            foreach (var (name, hook) in hooks ?? new Dictionary<string, Delegate>())
+                library?.GetField(name)?.SetValue(null, hook);
+            var method = assembly.GetType(ClassName)!.GetMethod(MethodName)!;
             object? value;
             try { value = method.Invoke(null, args); }
             catch (TargetInvocationException ex) when (ex.InnerException is not null)

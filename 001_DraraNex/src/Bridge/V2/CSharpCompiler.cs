@@ -45,6 +45,8 @@ public static class CSharpCompiler
             var verdict = CyriTra.CodePolicy.Check(body, model, policy, consents, policyMode ?? policy.Mode);
             findings.AddRange(verdict.Refusals.Select(f => new ScreenFinding(f.Rule, f.Match)));
         }
+        // The two screen passes and the policy can name the same finding; it is kept once.
+        findings = CSharpScreen.Dedupe(findings);
         var screen = new ScreenResult(findings.Count > 0, findings);
         if (screen.Blocked)
             return Refused("the screen refused: " + string.Join("; ", findings.Take(5).Select(f => f.Rule + " (" + f.Match + ")")), screen, clock);

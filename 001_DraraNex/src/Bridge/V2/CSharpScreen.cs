@@ -660,7 +660,7 @@ namespace DraraNex.Bridge.V2
         /// Same rule and match means the same finding. The first occurrence is kept and the list is
         /// capped at 50.
         /// </summary>
-        static List<ScreenFinding> Dedupe(List<ScreenFinding> findings)
+        internal static List<ScreenFinding> Dedupe(List<ScreenFinding> findings)
             => findings.GroupBy(f => (f.Rule, f.Match)).Select(g => g.First()).Take(50).ToList();
 
         /// <summary>Facts about a program submitted to the screen: what a receipt records in the trace.</summary>

@@ -42,13 +42,13 @@ public sealed class CadV2TrustSet
     public bool TryGet(string kid, out CadV2TrustedKey key) => _byKid.TryGetValue(kid, out key!);
 }
 
-/// <summary>The production keys compiled into this build: those of <see cref="CadV2Trust.ChannelJwks"/>.</summary>
+/// <summary>The production keys compiled into this build: the members of <see cref="CadV2Trust.ChannelJwks"/>.</summary>
 public static class BuildChannel
 {
-    public static readonly IReadOnlyList<(string Kid, string X, string Y)> ProductionKeys = new[]
-    {
-        ("prod-cbdfb3da545db5e4", "zz5MMcwXuhjys7Py2QWi0bR6csdjEawX98ClX0axgRA", "aJ4339Ld8B6Xlvr0NUyRZJjUZTtlMR83ohN_aVgRw64"),
-    };
+    public static readonly IReadOnlyList<(string Kid, string X, string Y)> ProductionKeys =
+        System.Text.Json.JsonDocument.Parse(CadV2Trust.ChannelJwks).RootElement.GetProperty("keys").EnumerateArray()
+            .Select(k => (k.GetProperty("kid").GetString()!, k.GetProperty("x").GetString()!, k.GetProperty("y").GetString()!))
+            .ToArray();
 }
 
 /// <summary>Reads the dev build's INTERSTITIAL_DEV_* settings through the lookup it is given.</summary>

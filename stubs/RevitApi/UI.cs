@@ -100,7 +100,7 @@ namespace Autodesk.Revit.UI
 
     public class DockablePaneId { public DockablePaneId(Guid guid) { Guid = guid; } public Guid Guid { get; } }
     public enum DockPosition { Floating, Left, Right, Top, Bottom, Tabbed }
-    public class DockablePaneState { public DockPosition DockPosition { get; set; } public ElementId TabBehind { get; set; } public System.Windows.Rect FloatingRectangle { get; set; } }
+    public class DockablePaneState { public DockPosition DockPosition { get; set; } public ElementId TabBehind { get; set; } public System.Windows.Rect FloatingRectangle { get; set; } public int MinimumWidth { get; set; } public int MinimumHeight { get; set; } }
     public class DockablePaneProviderData
     {
         public System.Windows.FrameworkElement FrameworkElement { get; set; }

@@ -50,3 +50,19 @@ public class CadV2TrustTests
         Assert.Contains("missing", missing.Note);
     }
 }
+
+/// <summary>How the V2 wire reads envelope fields before anything is trusted.</summary>
+public class CadV2TokenReadingTests
+{
+    [Fact]
+    public void A_repeated_field_is_read_as_neither_and_a_lone_surrogate_is_not_text()
+    {
+        using var doc = System.Text.Json.JsonDocument.Parse("{\"v\":2,\"v\":3,\"id\":\"a\",\"p\":{\"\\ud800\":1},\"s\":[\"\\udc00\"]}");
+        var root = doc.RootElement;
+
+        Assert.False(CadV2Token.TryField(root, "v", out _));
+        Assert.True(CadV2Token.TryField(root, "id", out var id) && CadV2Token.TryString(id, out var text) && text == "a");
+        Assert.False(CadV2Token.IsText(root.GetProperty("p")));
+        Assert.False(CadV2Token.TryString(root.GetProperty("s")[0], out _));
+    }
+}

@@ -5,6 +5,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using DraraNex.ModelExport;
+using DraraNex.ModelExport.Core;
 using DraraNex.ModelExport.Core.Sending;
 using DraraNex.UI;
 using DraraNex.Utils;

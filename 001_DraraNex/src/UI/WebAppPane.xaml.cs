@@ -155,7 +155,7 @@ namespace DraraNex.UI
                     var decision = Origin.Decide(args.Uri);
                     // An allowed top-level navigation resets the per-document state, so the bridge
                     // stays off until NavigationCompleted issues a new instance id.
-                    if (decision == WebAppOrigin.NavigationKind.Allow)
+                    if (decision == WebAppOrigin.NavigationKind.Trusted)
                     {
                         _bridgeInstanceId = null;
                         _hasChildFrame = false;

@@ -73,10 +73,16 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element { }
     public class Material : Element { public Color Color { get; set; } = new(200, 200, 200); public int Transparency { get; set; } public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId; }
     public class Level : Element { public double Elevation { get; set; } }
-    public class Wall : Element { }
-    public class Family : Element { }
+    public class Wall : HostObject
+    {
+        public CurtainGrid CurtainGrid { get; set; }
+        public List<ElementId> StackedMembers { get; } = new();
+        public bool IsStackedWall => StackedMembers.Count > 0;
+        public IList<ElementId> GetStackedWallMemberIds() => StackedMembers;
+    }
+    public class Family : Element { public bool IsInPlace { get; set; } }
     public class FamilySymbol : ElementType { public Family Family { get; set; } public string FamilyName => Family?.Name ?? ""; }
-    public class FamilyInstance : Element { public FamilySymbol Symbol { get; set; } }
+    public class FamilyInstance : Element { public FamilySymbol Symbol { get; set; } public Element Host { get; set; } public Reference HostFace { get; set; } public FamilyInstance SuperComponent { get; set; } }
     public class RevitLinkInstance : Element { public Document GetLinkDocument() => null; public Transform GetTotalTransform() => Transform.Identity; }
     public class ProjectInfo : Element { }
     public class SiteLocation : Element { public double Latitude { get; set; } public double Longitude { get; set; } public string PlaceName { get; set; } = ""; }
@@ -86,7 +92,14 @@ namespace Autodesk.Revit.DB
         public ProjectPosition Position { get; set; } = new();
         public ProjectPosition GetProjectPosition(XYZ point) => Position;
     }
-    public class Dimension : Element { }
+    public class Dimension : Element
+    {
+        public List<DimensionSegment> Segments { get; } = new();
+        public List<Reference> References { get; } = new();
+        public int NumberOfSegments => Segments.Count;
+        public bool IsLocked { get; set; }
+        public bool AreSegmentsEqual { get; set; }
+    }
     public class BasePoint : Element
     {
         public XYZ Position { get; set; } = XYZ.Zero;
@@ -120,6 +133,9 @@ namespace Autodesk.Revit.DB
         public bool IsLinked { get; set; }
         public bool IsFamilyDocument { get; set; }
         public bool IsWorkshared { get; set; }
+        public bool IsReadOnlyFile { get; set; }
+        public bool IsModelInCloud { get; set; }
+        public Guid CreationGUID { get; } = Guid.NewGuid();
         public bool IsValidObject => true;
         public bool IsModifiable => OpenTransaction != null;
         public Guid DocumentId { get; } = Guid.NewGuid();
@@ -179,6 +195,15 @@ namespace Autodesk.Revit.DB
             File.WriteAllText(Path.Combine(folder, name.EndsWith(".pdf") ? name : name + ".pdf"), "%PDF-1.4\n%stand-in\n");
             return true;
         }
+        /// <summary>Writes the views' PDF into the folder, telling the application before and after as Revit does.</summary>
+        public bool Export(string folder, IList<ElementId> views, PDFExportOptions options)
+        {
+            var path = Path.Combine(folder, options.FileName + ".pdf");
+            (Application as ApplicationServices.ControlledApplication)?.OnFileExporting(new Events.FileExportingEventArgs(this, path, "PDF"));
+            File.WriteAllText(path, "%PDF-1.4\n%stand-in\n" + string.Join(",", views.Select(v => v.Value)) + "\n");
+            (Application as ApplicationServices.ControlledApplication)?.OnFileExported(new Events.FileExportedEventArgs(this, path, "PDF", Events.RevitAPIEventStatus.Succeeded));
+            return true;
+        }
         public void ExportImage(ImageExportOptions options)
         {
             var ext = options.HLRandWFViewsFileType == ImageFileType.PNG ? ".png" : ".jpg";
@@ -229,7 +254,12 @@ namespace Autodesk.Revit.DB
             _options.Preprocessor?.PreprocessFailures(new FailuresAccessor());
             _doc.OpenTransaction = null;
             _doc.IsModified = true;
-            return Status = TransactionStatus.Committed;
+            Status = TransactionStatus.Committed;
+            var now = _doc.Copy();
+            (_doc.Application as ApplicationServices.ControlledApplication)?.OnDocumentChanged(new Events.DocumentChangedEventArgs(_doc,
+                now.Keys.Except(_before.Keys).Select(k => new ElementId(k)).ToList(), new List<ElementId>(),
+                _before.Keys.Except(now.Keys).Select(k => new ElementId(k)).ToList(), new List<string> { Name }));
+            return Status;
         }
         public TransactionStatus RollBack()
         {
@@ -247,6 +277,7 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
         public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
         public bool HasStarted() => Status == TransactionStatus.Started;
+        public TransactionStatus GetStatus() => Status;
         public TransactionStatus Start() { _before = _doc.Copy(); _doc.GroupDepth++; return Status = TransactionStatus.Started; }
         public TransactionStatus Assimilate() { _doc.GroupDepth--; return Status = TransactionStatus.Committed; }
         public TransactionStatus Commit() => Assimilate();
@@ -297,5 +328,22 @@ namespace Autodesk.Revit.ApplicationServices
         public Dictionary<string, string> LibraryPaths { get; } = new();
         public IDictionary<string, string> GetLibraryPaths() => LibraryPaths;
     }
-    public class ControlledApplication : Application { }
+    /// <summary>The application's document and export events; the stand-in document raises them.</summary>
+    public class ControlledApplication : Application
+    {
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentSavedEventArgs> DocumentSaved;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentSavedEventArgs> DocumentSavedAs;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentSavedEventArgs> DocumentSynchronizedWithCentral;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentSavedEventArgs> DocumentReloadedLatest;
+        public event EventHandler<Autodesk.Revit.DB.Events.FileExportedEventArgs> FileExported;
+        public event EventHandler<Autodesk.Revit.DB.Events.FileExportingEventArgs> FileExporting;
+        internal void OnDocumentChanged(Autodesk.Revit.DB.Events.DocumentChangedEventArgs e) => DocumentChanged?.Invoke(this, e);
+        internal void OnFileExporting(Autodesk.Revit.DB.Events.FileExportingEventArgs e) => FileExporting?.Invoke(this, e);
+        internal void OnFileExported(Autodesk.Revit.DB.Events.FileExportedEventArgs e) => FileExported?.Invoke(this, e);
+        /// <summary>For the host program: the document is about to close, or was saved.</summary>
+        public void Closing(Autodesk.Revit.DB.Document doc) => DocumentClosing?.Invoke(this, new(doc));
+        public void Saved(Autodesk.Revit.DB.Document doc) => DocumentSaved?.Invoke(this, new(doc));
+    }
 }

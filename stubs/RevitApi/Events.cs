@@ -13,9 +13,12 @@ namespace Autodesk.Revit.DB.Events
         public ICollection<ElementId> GetModifiedElementIds() => _modified;
         public ICollection<ElementId> GetDeletedElementIds() => _deleted;
         public IList<string> GetTransactionNames() => _names;
+        public UndoOperation Operation { get; init; } = UndoOperation.TransactionCommitted;
     }
     public class DocumentClosingEventArgs : RevitAPIEventArgs { public DocumentClosingEventArgs(Document d) { Document = d; } public Document Document { get; } }
-    public class FileExportingEventArgs : RevitAPIEventArgs { public FileExportingEventArgs(Document d, string path, string format) { Document = d; Path = path; Format = format; } public Document Document { get; } public string Path { get; } public string Format { get; } }
+    public class FileExportingEventArgs : RevitAPIEventArgs { public FileExportingEventArgs(Document d, string path, string format) { Document = d; Path = path; Format = format; } public Document Document { get; } public string Path { get; } public string Format { get; } public bool BackgroundOperation { get; init; } }
     public class FileExportedEventArgs : FileExportingEventArgs { public FileExportedEventArgs(Document d, string path, string format, RevitAPIEventStatus status) : base(d, path, format) { Status = status; } public RevitAPIEventStatus Status { get; } }
+    public class DocumentSavedEventArgs : RevitAPIEventArgs { public DocumentSavedEventArgs(Document d) { Document = d; } public Document Document { get; } }
+    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone, TransactionRolledBack, TransactionGroupRolledBack }
     public enum RevitAPIEventStatus { Succeeded, Failed, Cancelled }
 }

@@ -11,7 +11,10 @@ namespace Autodesk.Revit.DB
     public enum ZoomFitType { FitToPage, Zoom }
     public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
     public enum FitDirectionType { Horizontal, Vertical }
-    public enum ExportPaperFormat { Default, ISO_A4, ISO_A3, ISO = ISO_A4, ANSI_A, Letter = ANSI_A }
+    public enum ExportPaperFormat { Default, ISO_A4, ISO_A3, ISO_A2, ISO_A1, ISO_A0, ISO = ISO_A4, ANSI_A, Letter = ANSI_A }
+    public enum ZoomType { FitToPage, Zoom }
+    public enum ColorDepthType { BlackLine, GrayScale, Color }
+    public enum PaperPlacementType { Center, LowerLeft, Margins }
     public enum PageOrientationType { Portrait, Landscape, Auto }
 
     public class View : Element
@@ -20,6 +23,7 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
         public bool CanBePrinted { get; set; } = true;
+        public bool IsCallout { get; set; }
         public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.Shading;
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public BoundingBoxXYZ CropBox { get; set; } = new() { Min = new XYZ(-100, -100, -100), Max = new XYZ(100, 100, 100) };
@@ -68,6 +72,7 @@ namespace Autodesk.Revit.DB
     }
 
     public class ViewPlan : View { }
+    public class ViewSection : View { public ViewSection() { ViewType = ViewType.Section; } }
     public class ViewSchedule : View { public ViewSchedule() { ViewType = ViewType.Schedule; } }
     public class ViewDrafting : View { public ViewDrafting() { ViewType = ViewType.DraftingView; } }
     public class ViewSheet : View { public ViewSheet() { ViewType = ViewType.DrawingSheet; } public string SheetNumber { get; set; } = ""; }
@@ -133,13 +138,24 @@ namespace Autodesk.Revit.DB
         public IList<ElementId> Views { get; private set; } = new List<ElementId>();
     }
 
-    public class PDFExportOptions
+    public class PDFExportOptions : IDisposable
     {
+        public bool AlwaysUseRaster { get; set; }
+        public ColorDepthType ColorDepth { get; set; } = ColorDepthType.Color;
+        public bool HideCropBoundaries { get; set; }
+        public bool HideReferencePlane { get; set; }
+        public bool HideScopeBoxes { get; set; }
+        public bool HideUnreferencedViewTags { get; set; }
+        public bool StopOnError { get; set; }
+        public PaperPlacementType PaperPlacement { get; set; }
+        public bool ExportInBackground { get; private set; }
+        public void SetExportInBackground(bool value) => ExportInBackground = value;
+        public void Dispose() { }
         public string FileName { get; set; } = "";
         public bool Combine { get; set; } = true;
         public ExportPaperFormat PaperFormat { get; set; } = ExportPaperFormat.Default;
         public PageOrientationType PaperOrientation { get; set; } = PageOrientationType.Auto;
-        public ZoomFitType ZoomType { get; set; } = ZoomFitType.FitToPage;
+        public ZoomType ZoomType { get; set; } = ZoomType.FitToPage;
         public int ZoomPercentage { get; set; } = 100;
     }
 }

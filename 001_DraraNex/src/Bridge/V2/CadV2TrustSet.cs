@@ -40,6 +40,9 @@ public sealed class CadV2TrustSet
     public string? Note { get; }
 
     public bool TryGet(string kid, out CadV2TrustedKey key) => _byKid.TryGetValue(kid, out key!);
+
+    /// <summary>The kids and where they came from, for the log.</summary>
+    public string Describe() => $"{string.Join(", ", Kids)} ({Source}{(Note is null ? "" : "; " + Note)})";
 }
 
 /// <summary>The production keys compiled into this build: the members of <see cref="CadV2Trust.ChannelJwks"/>.</summary>

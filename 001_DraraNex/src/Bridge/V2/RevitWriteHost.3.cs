@@ -355,7 +355,7 @@ public sealed partial class RevitWriteHost
         foreach (long id in commit.Modified.Distinct())
         {
             Element? e = null;
-            try { e = doc.GetElement(new(id)); } catch { }
+            try { e = doc.GetElement(new ElementId(id)); } catch { }
             if (e is null)
             {
                 // An id that no longer resolves is recorded with every flag false and no labels,
@@ -379,7 +379,7 @@ public sealed partial class RevitWriteHost
         foreach (long id in commit.Added)
         {
             Element? e = null;
-            try { e = doc.GetElement(new(id)); } catch { }
+            try { e = doc.GetElement(new ElementId(id)); } catch { }
             if (e is null)
                 continue;
             bool physical = PhysicalElement(e, out string? plan);
@@ -389,8 +389,8 @@ public sealed partial class RevitWriteHost
             if ((physical || datum) && createdNotice is null && !KnownCreatedClass(e, plan!))
                 createdNotice = $"the code created a {e.GetType().Name}" + (plan!.Length > 0 ? $" ({plan})" : "") + ", whose links to other elements the host does not read";
             // Physical takes precedence over datum, then view-specific elements go to
-            // AnnotationKind; everything else counts as Drafting.
-            PlanScope.CreatedKind kind = physical ? PlanScope.CreatedKind.Physical : datum ? PlanScope.CreatedKind.Datum : ViewSpecific(e) ? AnnotationKind(e, dimension => IsViewText(dimension, ref labeledRead, ref labeled, doc)) : PlanScope.CreatedKind.Drafting;
+            // AnnotationKind; everything else counts as Other.
+            PlanScope.CreatedKind kind = physical ? PlanScope.CreatedKind.Physical : datum ? PlanScope.CreatedKind.Datum : ViewSpecific(e) ? AnnotationKind(e, dimension => IsViewText(dimension, ref labeledRead, ref labeled, doc)) : PlanScope.CreatedKind.Other;
             // A created element's links are its own parents plus the ids it references,
             // de-duplicated ordinally.
             List<string> links = OwnParents(e).Select(x => S(x.Value)).Concat(ReferencedIds(e)).Distinct(StringComparer.Ordinal).ToList();
@@ -412,7 +412,7 @@ public sealed partial class RevitWriteHost
                 // inserts makes the candidate a host of every added id.
                 try
                 {
-                    if (doc.GetElement(new(long.Parse(candidate.Id, System.Globalization.CultureInfo.InvariantCulture))) is not HostObject host)
+                    if (doc.GetElement(new ElementId(long.Parse(candidate.Id, System.Globalization.CultureInfo.InvariantCulture))) is not HostObject host)
                         continue;
                     List<string> inserts = host.FindInserts(true, true, true, true).Select(id => S(id.Value)).ToList();
                     // A host is recorded only if at least one insert was created, and then with
@@ -454,7 +454,7 @@ public sealed partial class RevitWriteHost
                 string type = "(gone)", category = "?";
                 try
                 {
-                    Element? e = doc.GetElement(new(long.Parse(id, System.Globalization.CultureInfo.InvariantCulture)));
+                    Element? e = doc.GetElement(new ElementId(long.Parse(id, System.Globalization.CultureInfo.InvariantCulture)));
                     if (e != null)
                     {
                         type = e.GetType().Name;

@@ -142,7 +142,7 @@ public sealed partial class RevitWriteHost
             }
             return;
         }
-        DevBuildLog.Write($"v2 command {message.CommandId} ({message.Kind}) accepted, signed by {message.SignedBy}: \"{CadV2Envelopes.Truncate(message.Summary, maxLength: 80, "…[truncated]")}\" plan={message.PlanId ?? "-"} step={message.StepId ?? "-"} snapshot={message.SnapshotPolicy ?? "-"} budget={message.TimeBudgetMs} revision={message.Document?.Revision}{(message.Scope is { } s ? $" scope=[ids {s.Ids.Count}, categories {string.Join("/", s.Categories)}, fromPlans {s.FromPlans.Count}{(s.ModifyPlansPresent ? $", modifyPlans {s.ModifyPlans.Count}, modifyIds {s.ModifyIds.Count} (v2)" : "")}]" : "")}");
+        DevBuildLog.Write($"v2 command {message.CommandId} ({message.Kind}) accepted, signed by {message.SignedBy}: \"{CadV2Envelopes.Truncate(message.Summary, 80, "…[truncated]")}\" plan={message.PlanId ?? "-"} step={message.StepId ?? "-"} snapshot={message.SnapshotPolicy ?? "-"} budget={message.TimeBudgetMs} revision={message.Document?.Revision}{(message.Scope is { } s ? $" scope=[ids {s.Ids.Count}, categories {string.Join("/", s.Categories)}, fromPlans {s.FromPlans.Count}{(s.ModifyPlansPresent ? $", modifyPlans {s.ModifyPlans.Count}, modifyIds {s.ModifyIds.Count} (v2)" : "")}]" : "")}");
         switch (CadV2.RouteOf(message.Kind)) {
             case V2Route.Compile: {
                 // Compilation is pure: it runs off the Revit thread, so a compile error never

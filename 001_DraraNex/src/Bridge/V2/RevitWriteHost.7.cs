@@ -326,8 +326,8 @@ public sealed partial class RevitWriteHost
         {
             // Both steps repost through PostUndo on a queued action; PostUndo picks Undo or Redo
             // from run.Redoing.
-            case UndoRun.Step.Again:
-            case UndoRun.Step.Redo:
+            case UndoRun.Step.PostUndo:
+            case UndoRun.Step.PostRedo:
                 Enqueue(app => PostUndo(app, pending));
                 break;
             // Finish ends the run here; Wait needs nothing.

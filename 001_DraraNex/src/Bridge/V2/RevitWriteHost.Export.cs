@@ -65,6 +65,10 @@ partial class RevitWriteHost
         /// after the send.
         /// </summary>
         public ExportSlicer Slicer = null!;
+        /// <summary>The 3D view walked, its name for the log lines, and Revit's version.</summary>
+        public View View = null!;
+        public string ViewName = null!;
+        public string AppVersion = null!;
         /// <summary>
         /// Keeps the collect log line to one write across all slices of the job.
         /// </summary>

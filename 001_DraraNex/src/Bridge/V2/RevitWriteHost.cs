@@ -340,7 +340,7 @@ public sealed partial class RevitWriteHost
             HideReferencePlane = true, HideScopeBoxes = true, HideUnreferencedViewTags = true,
             StopOnError = true, PaperPlacement = PaperPlacementType.Center
         };
-        if (paper.Zoom == DocumentZoom.FitPage) { options.PaperFormat = ExportPaperFormat.Default; }
+        if (paper.Zoom == DocumentZoom.FitToPage) { options.PaperFormat = ExportPaperFormat.Default; }
         else {
             options.PaperFormat = IsoFormat(paper.Paper);
             options.PaperOrientation = paper.Landscape ? PageOrientationType.Landscape : PageOrientationType.Portrait;

@@ -1,0 +1,26 @@
+using DraraNex.Bridge.V2;
+using Xunit;
+
+namespace DraraNex.Tests;
+
+/// <summary>The export_document wait: when a PDF check ends the wait, answers, or waits on.</summary>
+public class DocumentWaitTests
+{
+    private static DocumentWaitStep At(double now, bool answered = false, bool complete = false, bool present = false,
+        double? eventAt = null, bool succeeded = true) =>
+        CadV2Document.Decide(new DocumentWaitInput(now, 10000, answered, 4000, complete, present, eventAt, succeeded));
+
+    [Fact]
+    public void The_wait_weighs_the_file_the_event_the_budget_and_the_receipt()
+    {
+        Assert.Equal(DocumentWaitStep.Ready, At(500, complete: true, present: true));
+        Assert.Equal(DocumentWaitStep.EventFailed, At(500, eventAt: 400, succeeded: false));
+        Assert.Equal(DocumentWaitStep.Wait, At(2000, eventAt: 400));
+        Assert.Equal(DocumentWaitStep.NotWritten, At(3400, eventAt: 400));
+        Assert.Equal(DocumentWaitStep.Wait, At(3400, present: true, eventAt: 400));
+        Assert.Equal(DocumentWaitStep.TimeBudget, At(10000, present: true));
+        Assert.Equal(DocumentWaitStep.WorkerEnded, At(6000, answered: true, complete: true));
+        Assert.Equal(DocumentWaitStep.Wait, At(6000, answered: true, present: true));
+        Assert.Equal(DocumentWaitStep.LingerOver, At(124000, answered: true, present: true));
+    }
+}

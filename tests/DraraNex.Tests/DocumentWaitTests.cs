@@ -24,3 +24,24 @@ public class DocumentWaitTests
         Assert.Equal(DocumentWaitStep.LingerOver, At(124000, answered: true, present: true));
     }
 }
+
+/// <summary>The export_document folders: held while a job lives, swept when nobody holds them.</summary>
+public class DocumentFolderTests
+{
+    [Fact]
+    public void A_held_folder_survives_the_sweep_and_a_released_one_does_not()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "dn-sweep-" + Guid.NewGuid().ToString("N"));
+        var held = CadV2Document.CreateFolder(root, out var owner);
+        var left = CadV2Document.CreateFolder(root, out var gone);
+        gone.Dispose();
+        Directory.CreateDirectory(Path.Combine(root, "someone-else"));
+        Assert.Equal((1, 2), CadV2Document.Sweep(root));
+        Assert.False(Directory.Exists(left));
+        Assert.True(CadV2Document.IsUnder(held, Path.Combine(held, "export.pdf")));
+        Assert.False(CadV2Document.IsUnder(held, held + "-x/export.pdf"));
+        Assert.True(CadV2Document.Remove(held, owner));
+        Assert.False(Directory.Exists(held));
+        Directory.Delete(root, true);
+    }
+}

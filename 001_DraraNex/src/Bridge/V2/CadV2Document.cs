@@ -1,6 +1,8 @@
 /*
  * The export_document wait: what one check of the PDF export sees (DocumentWaitInput), the view it
- * exports (DocumentView), and Decide, which turns a check into the next DocumentWaitStep.
+ * exports (DocumentView), and Decide, which turns a check into the next DocumentWaitStep. Each
+ * export writes into its own folder under ExportRoot, held by an owner file while the job lives;
+ * Remove deletes it once the hold is released, and Sweep clears folders no running job holds.
  */
 namespace DraraNex.Bridge.V2;
 
@@ -35,5 +37,53 @@ public static partial class CadV2Document
         if (w.EventAtMs.HasValue && !w.EventSucceeded) return DocumentWaitStep.EventFailed;
         if (silentAfterEvent) return DocumentWaitStep.NotWritten;
         return w.NowMs >= w.TimeBudgetMs ? DocumentWaitStep.TimeBudget : DocumentWaitStep.Wait;
+    }
+
+    private const string OwnerFile = ".owner";
+
+    /// <summary>Where the export folders are made.</summary>
+    public static string ExportRoot() => Path.Combine(Path.GetTempPath(), "DraraNex", "export_document");
+
+    /// <summary>A new folder under root, held by its open owner file until <see cref="Remove"/>.</summary>
+    public static string CreateFolder(string root, out IDisposable owner)
+    {
+        var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        owner = new FileStream(Path.Combine(folder, OwnerFile), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+        return folder;
+    }
+
+    /// <summary>Releases the hold and deletes the folder; false while a file in it is still open.</summary>
+    public static bool Remove(string folder, IDisposable owner)
+    {
+        owner.Dispose();
+        try { Directory.Delete(folder, true); return true; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return !Directory.Exists(folder); }
+    }
+
+    /// <summary>Deletes the folders under root whose owner file nobody holds; keeps held ones and
+    /// folders without an owner file (not this plug-in's).</summary>
+    public static (int Deleted, int Kept) Sweep(string root)
+    {
+        int deleted = 0, kept = 0;
+        if (!Directory.Exists(root)) return (0, 0);
+        foreach (var folder in Directory.GetDirectories(root)) {
+            var ownerPath = Path.Combine(folder, OwnerFile);
+            try {
+                if (!File.Exists(ownerPath)) { kept++; continue; }
+                using (new FileStream(ownerPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+                Directory.Delete(folder, true);
+                deleted++;
+            } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { kept++; }
+        }
+        return (deleted, kept);
+    }
+
+    /// <summary>Whether path lies inside folder (compared as full paths).</summary>
+    public static bool IsUnder(string folder, string? path)
+    {
+        if (string.IsNullOrEmpty(path)) return false;
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+        return Path.GetFullPath(path).StartsWith(root, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
     }
 }

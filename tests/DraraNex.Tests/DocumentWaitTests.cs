@@ -40,6 +40,14 @@ public class DocumentFolderTests
         Assert.False(Directory.Exists(left));
         Assert.True(CadV2Document.IsUnder(held, Path.Combine(held, "export.pdf")));
         Assert.False(CadV2Document.IsUnder(held, held + "-x/export.pdf"));
+        var pdf = Path.Combine(held, "export.pdf");
+        Assert.False(CadV2Document.Stat(pdf).Exists);
+        using (var writer = new FileStream(pdf, FileMode.CreateNew, FileAccess.Write, FileShare.Read)) {
+            writer.Write(new byte[] { 1, 2, 3 });
+            writer.Flush();
+            Assert.Equal(3, CadV2Document.Stat(pdf).Size);
+        }
+        Assert.True(CadV2Document.ClosedForWriting(pdf));
         Assert.True(CadV2Document.Remove(held, owner));
         Assert.False(Directory.Exists(held));
         Directory.Delete(root, true);

@@ -13,6 +13,9 @@ public sealed record DocumentView(long Id, string Name, string ViewType, string?
 public sealed record DocumentWaitInput(double NowMs, int TimeBudgetMs, bool Answered, double AnsweredAtMs,
     bool Complete, bool Present, double? EventAtMs, bool EventSucceeded);
 
+/// <summary>What one look at the expected PDF saw.</summary>
+public readonly record struct DocumentFileStat(bool Exists, long Size, DateTime Modified);
+
 public static partial class CadV2Document
 {
     /// <summary>How long after FileExported a PDF may still appear.</summary>
@@ -85,5 +88,21 @@ public static partial class CadV2Document
         if (string.IsNullOrEmpty(path)) return false;
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
         return Path.GetFullPath(path).StartsWith(root, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+    }
+
+    /// <summary>An outline with no width or no height (a missing outline reads all zeros).</summary>
+    public static bool IsEmptyOutline(double minU, double minV, double maxU, double maxV) => maxU <= minU || maxV <= minV;
+
+    public static DocumentFileStat Stat(string path)
+    {
+        var info = new FileInfo(path);
+        return info.Exists ? new(true, info.Length, info.LastWriteTimeUtc) : new(false, 0, default);
+    }
+
+    /// <summary>Whether nobody holds the file open for writing: it opens for reading with others only reading.</summary>
+    public static bool ClosedForWriting(string path)
+    {
+        try { using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) return true; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
     }
 }

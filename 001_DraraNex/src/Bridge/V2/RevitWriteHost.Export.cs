@@ -53,7 +53,7 @@ partial class RevitWriteHost
         /// <summary>
         /// Used in this file only in a log line, and then only through CadV2Export.SafeUrl.
         /// </summary>
-        public string Url = null!;
+        public Uri Url = null!;
         public ModelSnapshot Snapshot = null!;
         /// <summary>
         /// Holds the walk state and the writer that receives the geometry; the writer outlives the

@@ -78,7 +78,7 @@ public sealed partial class RevitWriteHost
         // Set by Answer, so the outer catch does not send a second receipt after one has already
         // gone out.
         var sent = false;
-        if (!CadV2Export.TryUploadUrl(m.UploadUrl, out var uri) || uri is null) {
+        if (!CadV2.TryUploadUrl(m.UploadUrl, out var uri) || uri is null) {
             Reject(host, m.Id, commandId, "export_document", m.Document, m.Host,
                 "INVALID_REQUEST", "payload.uploadUrl is not an allowed upload URL; nothing was exported",
                 true, true); return;
@@ -633,7 +633,7 @@ public sealed partial class RevitWriteHost
             Reject(host, m.Id, commandId, "export_model", m.Document, m.Host, code!, message!, true, true);
             return;
         }
-        if (!CadV2Export.TryUploadUrl(m.UploadUrl, out var uri) || uri is null) {
+        if (!CadV2.TryUploadUrl(m.UploadUrl, out var uri) || uri is null) {
             Reject(host, m.Id, commandId, "export_model", m.Document, m.Host,
                 "INVALID_REQUEST", "payload.uploadUrl is not an allowed upload URL; nothing was exported",
                 true, true);

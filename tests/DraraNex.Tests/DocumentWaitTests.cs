@@ -23,6 +23,19 @@ public class DocumentWaitTests
         Assert.Equal(DocumentWaitStep.Wait, At(6000, answered: true, present: true));
         Assert.Equal(DocumentWaitStep.LingerOver, At(124000, answered: true, present: true));
     }
+
+    [Fact]
+    public void The_pdf_counts_as_written_once_it_stops_changing_between_checks()
+    {
+        var watch = new DocumentWatch();
+        var t = new DateTime(2026, 1, 1);
+        Assert.False(watch.Observe(false, 0, default, 250));
+        Assert.False(watch.Observe(true, 0, t, 500));
+        Assert.False(watch.Observe(true, 100, t.AddSeconds(1), 750));
+        Assert.True(watch.Observe(true, 100, t.AddSeconds(1), 1000));
+        Assert.False(watch.Observe(true, 200, t.AddSeconds(2), 1250));
+        Assert.Equal(200, watch.Size);
+    }
 }
 
 /// <summary>The export_document folders: held while a job lives, swept when nobody holds them.</summary>

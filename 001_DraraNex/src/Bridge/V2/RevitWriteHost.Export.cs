@@ -842,8 +842,7 @@ partial class RevitWriteHost
                 fresh = settled.Consequences
                     .Select(f =>
                     {
-                        f.Reason = "changed differently than in the first run";
-                        return f;
+                        return f with { Reason = "changed differently than in the first run" };
                     })
                     .ToList();
             }
@@ -903,8 +902,7 @@ partial class RevitWriteHost
                         : settled.Consequences)
                     .Select(f =>
                     {
-                        f.Reason = "changed differently than in the first run";
-                        return f;
+                        return f with { Reason = "changed differently than in the first run" };
                     })
                     .ToList();
             }

@@ -82,13 +82,9 @@ public static partial class CadV2Document
         return (deleted, kept);
     }
 
-    /// <summary>Whether path lies inside folder (compared as full paths).</summary>
-    public static bool IsUnder(string folder, string? path)
-    {
-        if (string.IsNullOrEmpty(path)) return false;
-        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
-        return Path.GetFullPath(path).StartsWith(root, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
-    }
+    /// <summary>Whether path lies inside folder (an export event's path may be empty).</summary>
+    public static bool IsUnder(string folder, string? path) =>
+        !string.IsNullOrEmpty(path) && LibraryFamilyPaths.IsInside(folder, path);
 
     /// <summary>An outline with no width or no height (a missing outline reads all zeros).</summary>
     public static bool IsEmptyOutline(double minU, double minV, double maxU, double maxV) => maxU <= minU || maxV <= minV;

@@ -342,8 +342,5 @@ namespace Autodesk.Revit.ApplicationServices
         internal void OnDocumentChanged(Autodesk.Revit.DB.Events.DocumentChangedEventArgs e) => DocumentChanged?.Invoke(this, e);
         internal void OnFileExporting(Autodesk.Revit.DB.Events.FileExportingEventArgs e) => FileExporting?.Invoke(this, e);
         internal void OnFileExported(Autodesk.Revit.DB.Events.FileExportedEventArgs e) => FileExported?.Invoke(this, e);
-        /// <summary>For the host program: the document is about to close, or was saved.</summary>
-        public void Closing(Autodesk.Revit.DB.Document doc) => DocumentClosing?.Invoke(this, new(doc));
-        public void Saved(Autodesk.Revit.DB.Document doc) => DocumentSaved?.Invoke(this, new(doc));
     }
 }

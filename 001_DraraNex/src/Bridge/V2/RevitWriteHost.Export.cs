@@ -457,7 +457,8 @@ partial class RevitWriteHost
                     m,
                     run1,
                     rolledBack && withCameras ? false : (bool?)null,
-                    extras
+                    extras,
+                    ""
                 ),
                 sw,
                 run1.Run,

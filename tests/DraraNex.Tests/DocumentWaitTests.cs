@@ -66,3 +66,32 @@ public class DocumentFolderTests
         Directory.Delete(root, true);
     }
 }
+
+/// <summary>The paper a view prints on, and how an export failure reaches the page.</summary>
+public class DocumentPaperAndFailureTests
+{
+    [Fact]
+    public void The_outline_picks_the_smallest_iso_paper_it_fits()
+    {
+        var a3Sheet = CadV2Document.Paper(true, 420 / 304.8, 297 / 304.8)!;
+        Assert.Equal(("ISO_A3", true, DocumentZoom.Zoom100, true), (a3Sheet.Paper, a3Sheet.Landscape, a3Sheet.Zoom, a3Sheet.ToScale));
+        var tallView = CadV2Document.Paper(false, 0.5, 0.9)!;
+        Assert.Equal(("ISO_A4", false, DocumentZoom.SheetSize), (tallView.Paper, tallView.Landscape, tallView.Zoom));
+        var huge = CadV2Document.Paper(false, 10, 5)!;
+        Assert.Equal(("ISO_A0", DocumentZoom.FitToPage, false), (huge.Paper, huge.Zoom, huge.ToScale));
+        Assert.Null(CadV2Document.Paper(true, 0, 1));
+    }
+
+    [Fact]
+    public void A_failure_is_coded_by_its_cause_and_carries_no_local_path()
+    {
+        var upload = CadV2Export.FailedBy("c1", new HttpRequestException("refused", null, System.Net.HttpStatusCode.BadGateway), 1000, 5, CadV2Document.Text);
+        Assert.Equal(("export_document", "failed", "INTERNAL", true), (upload.Kind, upload.Status, upload.ReasonCode, upload.Retryable));
+        Assert.Equal("TIME_BUDGET", CadV2Export.FailedBy("c2", new TaskCanceledException(), 1000, 5).ReasonCode);
+        Assert.Equal("INVALID_REQUEST", CadV2Export.FailedBy("c3", new OutOfMemoryException(), 1 << 20, 5).ReasonCode);
+        Assert.Equal("UNSUPPORTED", CadV2Document.ExportFailure("OptionalFunctionalityNotAvailableException", "no PDF").Code);
+        Assert.Equal("INVALID_REQUEST", CadV2Document.ExportFailure("InvalidPathArgumentException", "bad").Code);
+        Assert.Equal("copy of <path> failed in <path>",
+            CadV2Document.Scrub(@"copy of C:\Temp\job failed in c:\temp", new[] { @"C:\Temp", @"C:\Temp\job\", null }));
+    }
+}

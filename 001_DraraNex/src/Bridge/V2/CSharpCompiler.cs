@@ -59,6 +59,13 @@ public static class CSharpCompiler
         return new CompileResult { Image = image.ToArray(), Pdb = pdb.ToArray(), CompileMs = clock.ElapsedMilliseconds, Screen = screen, Facts = CSharpScreen.Facts(body, model) };
     }
 
+    /// <summary>Compiles an empty snippet so the compiler is loaded before the first real command; the failure's text, or null.</summary>
+    public static string? WarmUp(CodeProfile profile)
+    {
+        try { var warm = Compile("", profile, [], null); return warm.Ok ? null : warm.Message; }
+        catch (Exception e) { return e.Message; }
+    }
+
     private static CompileResult Refused(string message, ScreenResult screen, Stopwatch clock) =>
         new() { ReasonCode = "COMPILE_ERROR", Message = message, Screen = screen, CompileMs = clock.ElapsedMilliseconds };
 

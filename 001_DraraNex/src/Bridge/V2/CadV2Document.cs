@@ -101,4 +101,57 @@ public static partial class CadV2Document
         try { using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) return true; }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
     }
+
+    /// <summary>The words of export_document's receipts.</summary>
+    public static ExportText Text { get; } = new("export_document", "PDF", ".pdf");
+
+    /// <summary>The upload's file name for a view or sheet name.</summary>
+    public static string FileName(string? viewName) => CadV2Export.SafeName(viewName, Text);
+
+    /// <summary>ISO A sizes in mm, short side by long side, smallest first.</summary>
+    private static readonly (string Name, double Short, double Long)[] IsoSizes = {
+        ("ISO_A4", 210, 297), ("ISO_A3", 297, 420), ("ISO_A2", 420, 594), ("ISO_A1", 594, 841), ("ISO_A0", 841, 1189),
+    };
+
+    /// <summary>
+    /// The smallest ISO A paper the outline (paper-space feet) fits on, turned to match it. A sheet
+    /// prints at 100 percent and to scale; a view at sheet size. An outline larger than A0 is fitted
+    /// onto A0 and is no longer to scale; an outline with no area has no paper.
+    /// </summary>
+    public static DocumentPaper? Paper(bool isSheet, double widthFt, double heightFt)
+    {
+        if (!(widthFt > 0) || !(heightFt > 0)) return null;
+        var landscape = widthFt > heightFt;
+        var shortMm = Math.Min(widthFt, heightFt) * 304.8;
+        var longMm = Math.Max(widthFt, heightFt) * 304.8;
+        foreach (var (name, shortSide, longSide) in IsoSizes)
+            if (shortMm <= shortSide && longMm <= longSide)
+                return new DocumentPaper(name, landscape, isSheet ? DocumentZoom.Zoom100 : DocumentZoom.SheetSize, true);
+        return new DocumentPaper("ISO_A0", landscape, DocumentZoom.FitToPage, false);
+    }
+
+    public static string Describe(DocumentPaper paper) =>
+        $"{paper.Paper} {(paper.Landscape ? "landscape" : "portrait")}, {paper.Zoom}{(paper.ToScale ? ", to scale" : "")}";
+
+    /// <summary>
+    /// A throw from Document.Export as a reason code and message: PDF export missing from this
+    /// Revit is UNSUPPORTED, a refused argument INVALID_REQUEST, anything else INTERNAL.
+    /// </summary>
+    public static (string Code, string Message) ExportFailure(string typeName, string message) => typeName switch {
+        "OptionalFunctionalityNotAvailableException" => ("UNSUPPORTED", "This Revit cannot export PDF: " + message),
+        _ when typeName.EndsWith("ArgumentException", StringComparison.Ordinal)
+            || typeName.EndsWith("ArgumentsInconsistentException", StringComparison.Ordinal)
+            || typeName == "ArgumentOutOfRangeException" => ("INVALID_REQUEST", "Revit refused the export: " + message),
+        _ => ("INTERNAL", "Revit could not export the PDF: " + message),
+    };
+
+    /// <summary>The message with every given path (longest first, case ignored) replaced by a marker, so no local path leaves the host.</summary>
+    public static string Scrub(string message, IEnumerable<string?> paths)
+    {
+        foreach (var path in paths.Where(p => !string.IsNullOrWhiteSpace(p))
+                     .Select(p => p!.TrimEnd('\\', '/'))
+                     .Where(p => p.Length > 0).OrderByDescending(p => p.Length))
+            message = message.Replace(path, "<path>", StringComparison.OrdinalIgnoreCase);
+        return message;
+    }
 }

@@ -145,6 +145,8 @@ public static class CadV2Envelopes
         // Added only when present.
         if (r.Consequences is not null)
             p["consequences"] = ConsequencesJson(r.Consequences);
+        if (r.Retryable is not null)
+            p["retryable"] = r.Retryable;
         // Receipt and QueryResult both embed this object, so a stored receipt and a live one
         // serialize to the same shape.
         return p;

@@ -59,6 +59,8 @@ public sealed class ReceiptPayload
     public FallbackInfo? Fallback { get; init; }
     public LostEdits? LostEdits { get; init; }
     public ScopeConsequences? Consequences { get; init; }
+    /// <summary>Whether sending the same command again may succeed; set on export failures only.</summary>
+    public bool? Retryable { get; init; }
 
     /// <summary>A copy with the given output (or output dropped) and ledger result stamped.</summary>
     public ReceiptPayload With(OutputInfo? output = null, bool dropOutput = false, LedgerInfo? ledger = null) => new()
@@ -68,7 +70,7 @@ public sealed class ReceiptPayload
         Output = dropOutput ? output : output ?? Output, DocumentRevisionAfter = DocumentRevisionAfter,
         Screen = Screen, Undone = Undone, Restored = Restored, Ledger = ledger ?? Ledger, DocumentChanged = DocumentChanged,
         ScopeViolation = this.ScopeViolation, Capture = Capture, Fallback = Fallback, LostEdits = this.LostEdits,
-        Consequences = Consequences
+        Consequences = Consequences, Retryable = Retryable
     };
 
     /// <summary>A copy with a replaced message (and optionally updated undone entries).</summary>
@@ -79,7 +81,7 @@ public sealed class ReceiptPayload
         Output = Output, DocumentRevisionAfter = DocumentRevisionAfter, Screen = Screen,
         Undone = undone ?? Undone, Restored = Restored, Ledger = Ledger, DocumentChanged = DocumentChanged,
         ScopeViolation = this.ScopeViolation, Capture = Capture, Fallback = Fallback, LostEdits = this.LostEdits,
-        Consequences = Consequences
+        Consequences = Consequences, Retryable = Retryable
     };
 }
 

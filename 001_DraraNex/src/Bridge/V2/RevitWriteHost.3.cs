@@ -280,6 +280,30 @@ public sealed partial class RevitWriteHost
         return list;
     }
 
+    /// <summary>A curtain grid's lines, mullions and panels, each a child of the element that hosts the grid.</summary>
+    private static void AddCurtainGrid(CurtainGrid? grid, Element e, List<(ElementId, ElementId)> list)
+    {
+        if (grid is null) return;
+        foreach (var id in grid.GetUGridLineIds().Concat(grid.GetVGridLineIds()).Concat(grid.GetMullionIds()).Concat(grid.GetPanelIds()))
+            list.Add((id, e.Id));
+    }
+
+    private static void AddCurtainGrids(CurtainGridSet? grids, Element e, List<(ElementId, ElementId)> list)
+    {
+        if (grids is null) return;
+        foreach (CurtainGrid grid in grids) AddCurtainGrid(grid, e, list);
+    }
+
+    /// <summary>
+    /// Whether a global parameter labels the dimension. The labeled set is read from the document
+    /// once, on the first call; a set that could not be read counts as labeling nothing.
+    /// </summary>
+    private static bool IsViewText(Dimension dimension, ref bool read, ref HashSet<long>? labeled, Document doc)
+    {
+        if (!read) { labeled = LabeledDimensions(doc); read = true; }
+        return labeled?.Contains(dimension.Id.Value) == true;
+    }
+
     /// <summary>The elements <paramref name="e"/> generates or is built of, each paired with the
     /// element that built it: curtain grids, a stacked wall's members, a stair's runs, landings,
     /// supports and railings, an in-place family instance's symbol and family, and a sketch's
@@ -375,7 +399,7 @@ public sealed partial class RevitWriteHost
         List<PlanScope.CreatedLinks> createdLinks = new();
         // The two ref variables are shared by every IsViewText call in this loop, for all added
         // elements.
-        bool labeledRead = false; HashSet<string>? labeled = null;
+        bool labeledRead = false; HashSet<long>? labeled = null;
         foreach (long id in commit.Added)
         {
             Element? e = null;

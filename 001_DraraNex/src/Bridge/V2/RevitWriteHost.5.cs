@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Windows.Threading;
 
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -219,6 +220,27 @@ public sealed partial class RevitWriteHost
         // and no undo is pending.
         Nudge(true);
     }
+
+    /// <summary>
+    /// Raises or lowers the idle gate: while it is up, a timer on the pane's thread raises the
+    /// external event again every 250 ms, so queued work and a pending undo are picked up even
+    /// when Revit does not call back on its own.
+    /// </summary>
+    private void Nudge(bool on)
+    {
+        if (!on) { _nudge?.Stop(); return; }
+        if (_nudge is null) {
+            if (_pane?.Dispatcher is not { } dispatcher) return;
+            _nudge = new DispatcherTimer(TimeSpan.FromMilliseconds(250), DispatcherPriority.Background, (_, _) => {
+                if (!_raise()) DevBuildLog.Write("v2: the external event could not be raised");
+            }, dispatcher);
+        }
+        _nudge.Start();
+    }
+
+    /// <summary>The C# profile for the Revit API this process loaded, built once.</summary>
+    private CodeProfile Profile() =>
+        _profile ??= CodeProfile.Revit(typeof(Document).Assembly.Location, typeof(UIApplication).Assembly.Location);
 
     /// <summary>Runs pending work and owns the external-event quiescence state machine.</summary>
     public void ExecutePending(UIApplication app)

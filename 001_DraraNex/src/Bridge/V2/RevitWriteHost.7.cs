@@ -407,7 +407,7 @@ public sealed partial class RevitWriteHost
                             _undoneCommands.Add(id.CommandId);
                     // Merges the undone commands with the camera-only ones and removes duplicates
                     // for the final receipt.
-                    undone = (done1.Undone ?? new()).Concat(entry.CameraOnly.Select(e => e.CommandId)).Distinct(StringComparer.Ordinal).ToList();
+                    undone = (done1.Undone ?? []).Concat(entry.CameraOnly.Select(e => e.CommandId)).Distinct(StringComparer.Ordinal).ToList();
                     var final = done1.WithMessage(CadV2Views.WithNotes(notes, done1.Message ?? ""), undone);
                     DevBuildLog.Write($"v2 undo {entry.M.CommandId} {final.Status} documentChanged={final.DocumentChanged?.ToString() ?? "null"}: undone [{string.Join(", ", undone)}]: {final.Message}");
                     SendReceipt(entry.M, entry.Host, final, true, true);

@@ -25,12 +25,7 @@ public sealed partial class RevitWriteHost
         bool writeWasDispatched = false, IReadOnlyList<string>? preReceiptChunks = null, V2Document? document = null,
         bool enqueueSnapshot = false, bool enqueueSnapshotRefreshed = false)
     {
-        if (payload.ReasonCode != "DUPLICATE") {
-            lock (_lock) {
-                _gate.Ledger.Settle(m.CommandId, payload);
-                _gate.Release(m.CommandId);
-            }
-        }
+        if (payload.ReasonCode != "DUPLICATE") Settle(m.CommandId, payload);
         if (enqueueSnapshot) {
             Enqueue(app => {
                 if (enqueueSnapshotRefreshed) ObserveLive(app, host);
@@ -71,13 +66,17 @@ public sealed partial class RevitWriteHost
             LostEdits = lostEdits,
             DocumentChanged = stateUnknown ? null : false,
         };
-        if (writeWasDispatched) {
-            lock (_lock) {
-                _gate.Ledger.Settle(commandId, payload);
-                _gate.Release(commandId);
-            }
-        }
+        if (writeWasDispatched) Settle(commandId, payload);
         DevBuildLog.Write($"v2 {kind} {commandId} rejected {code}{(messageHost is null || messageHost.SameAs(host) ? "" : " (sent for another bridge session)")}: {message}");
         Send(CadV2Envelopes.Receipt(id, host, document ?? LiveDocument(), payload), host);
+    }
+
+    /// <summary>Stores the command's outcome in the ledger and frees the in-flight slot it holds.</summary>
+    private void Settle(string commandId, ReceiptPayload payload)
+    {
+        lock (_lock) {
+            _gate.Ledger.Settle(commandId, payload);
+            _gate.Release(commandId);
+        }
     }
 }

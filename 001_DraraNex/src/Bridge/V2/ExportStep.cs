@@ -1,5 +1,6 @@
 /*
- * Seven results a single export step can report, Next through TooSlow.
+ * The results a single export step can report, Next through TooSlow, and Collecting: a slice
+ * that may go on walking.
  */
 namespace DraraNex.Bridge.V2;
 
@@ -12,4 +13,5 @@ public enum ExportStep
     TooLarge,
     Changed,
     TooSlow,
+    Collecting,
 }

@@ -336,7 +336,7 @@ partial class RevitWriteHost
         List<string> modifyIds;
         HashSet<string> viewCameras;
 
-        PreRunScope pre;
+        PlanScope.PreRun pre;
         Func<string, string> resolveOwn;
         try
         {

@@ -86,6 +86,9 @@ namespace Autodesk.Revit.UI
             if (!_panes.TryGetValue(id.Guid, out var pane)) _panes[id.Guid] = pane = new DockablePane(id);
             return pane;
         }
+        /// <summary>Opens a file as the active document; the stand-in's files hold no model, so it opens empty.</summary>
+        public UIDocument OpenAndActivateDocument(string path) =>
+            ActiveUIDocument = new UIDocument(new Document(System.IO.Path.GetFileNameWithoutExtension(path)) { PathName = path });
         public bool CanPostCommand(RevitCommandId id) => ActiveUIDocument != null;
         public void PostCommand(RevitCommandId id) => Posted.Add(id.Command);
     }

@@ -47,7 +47,7 @@ public sealed class GlbModel
 /// Revit's Z-up to glTF's Y-up; that turn is the one change made to a shape. Each material is written as its
 /// own primitive.
 /// </summary>
-public sealed class GlbWriter
+public sealed class GlbWriter : IAsyncDisposable
 {
     private const uint Magic = 0x46546C67;      // "glTF"
     private const uint Version = 2;
@@ -272,6 +272,16 @@ public sealed class GlbWriter
 
     /// <summary>How big the file would be if it were finished now, for a caller holding to its bytes.</summary>
     public long EstimatedBytes => 20 + Pad4(JsonBaseBytes + (long)JsonPerPrimitiveBytes * _usedBuckets) + 8 + 24 * _vertices + 4 * _indices;
+
+    /// <summary>The finished file, readable from the start, once DisposeAsync has built it.</summary>
+    public Stream DataStream { get; private set; } = Stream.Null;
+
+    /// <summary>Builds the file off the caller's thread; the writer takes no more triangles after this.</summary>
+    public ValueTask DisposeAsync()
+    {
+        DataStream = new MemoryStream(Build().Bytes, writable: false);
+        return ValueTask.CompletedTask;
+    }
 
     /// <summary>
     /// Produces the GLB from everything added so far; the buckets are not cleared, so it can be

@@ -111,6 +111,11 @@ internal sealed class RevitModelExport : IExportWork
     public double MaxNativeMs => _walker.MaxNativeMs;
     public string? SlowestCall => _walker.SlowestCall;
     public static int ExcludedCategoryCount => Excluded.Count;
+    /// <summary>Collected ids that no longer resolved to an element when their walk began.</summary>
+    public int UnresolvedReferenceCount { get; private set; }
+    private readonly List<string> _warnings = new();
+    /// <summary>The ids of collected elements that had no geometry of their own.</summary>
+    public IReadOnlyList<string> Warnings() => _warnings;
 
     /// <summary>
     /// True once the queue is empty and no id list is half scanned; Step does no geometry work
@@ -312,14 +317,15 @@ internal sealed class RevitModelExport : IExportWork
         try
         {
             var element = source.Doc.GetElement(item.Id);
-            // A removed element is dropped without counting it as skipped.
-            if (element is null) return false;
+            // A removed element is dropped without counting it as skipped; it is counted as a
+            // reference that did not resolve.
+            if (element is null) { UnresolvedReferenceCount++; return false; }
 
             // The category material is the first fallback, used when neither a face nor its solid
             // or mesh has a material.
             var fallback = element.Category?.Material?.Id;
             var geometry = _walker.Native("get_Geometry", () => element.get_Geometry(source.Options), element: true);
-            if (geometry is null) return false;
+            if (geometry is null) { _warnings.Add(item.Id.Value.ToString(CultureInfo.InvariantCulture)); return false; }
 
             // Elements counts only elements whose geometry was obtained and handed to the walker.
             Elements++;

@@ -54,7 +54,7 @@ partial class RevitWriteHost
         /// Used in this file only in a log line, and then only through CadV2Export.SafeUrl.
         /// </summary>
         public Uri Url = null!;
-        public ModelSnapshot Snapshot = null!;
+        public SnapshotRecord? Snapshot;
         /// <summary>
         /// Holds the walk state and the writer that receives the geometry; the writer outlives the
         /// slices and is disposed on the background task.

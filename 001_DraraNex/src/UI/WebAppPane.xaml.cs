@@ -419,6 +419,10 @@ namespace DraraNex.UI
             SendCadEnvelope(JsonSerializer.Serialize(envelope), request.BridgeInstanceId);
         }
 
+        /// <summary>Sends a finished export_model file to its upload URL and answers with its receipt.</summary>
+        public Task<ReceiptPayload> V2ModelExportSentAsync(string commandId, long durationMs, CadV2ExportContent content,
+            ModelExportReport report) => report.SendAsync(content, durationMs);
+
         public void SendCadEnvelope(string envelopeJson, string bridgeInstanceId)
         {
             if (!IsCurrentBridgeInstance(bridgeInstanceId))

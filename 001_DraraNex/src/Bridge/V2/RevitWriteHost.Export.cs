@@ -237,6 +237,7 @@ partial class RevitWriteHost
                 CommandId = commandId,
                 Kind = ModelExportReport.Kinds.Export,
                 FilePath = job.Host.ExportPath,
+                UploadUrl = job.Url,
                 TriangleCount = (uint)writer.TriangleCount,
                 IsWatertight = true,
                 Warnings = job.Walk.Warnings(),

@@ -19,6 +19,11 @@ public sealed class V2Host
     public string BridgeInstanceId { get; init; } = string.Empty;
     public string SessionId { get; init; } = string.Empty;
 
+    /// <summary>The folder this session's exports are written in, named by a hash of the host's
+    /// identity since the page chooses it.</summary>
+    public string ExportPath => Path.Combine(Path.GetTempPath(), DraraNex.Bridge.BuildIdentity.StateFolder, "v2-exports",
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Kind + "/" + BridgeInstanceId + "/" + SessionId)))[..16].ToLowerInvariant());
+
     /// <summary>
     /// All three fields must match exactly, and a null other gives false. For example, equal kind
     /// and bridge id but a different SessionId returns false. String == on Kind is ordinal as well.

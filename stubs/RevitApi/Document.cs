@@ -207,7 +207,10 @@ namespace Autodesk.Revit.DB
         public void ExportImage(ImageExportOptions options)
         {
             var ext = options.HLRandWFViewsFileType == ImageFileType.PNG ? ".png" : ".jpg";
-            File.WriteAllBytes(options.FilePath.EndsWith(ext) ? options.FilePath : options.FilePath + ext, new byte[] { 0 });
+            // Not a renderer: a PNG export is a blank 32x32 placeholder image.
+            File.WriteAllBytes(options.FilePath.EndsWith(ext) ? options.FilePath : options.FilePath + ext, ext == ".png"
+                ? Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAACAAAAAgCAYAAABzenr0AAAAGklEQVR42u3BAQEAAACCIP+vbkhAAQAAAO8GECAAAcm1w7EAAAAASUVORK5CYII=")
+                : new byte[] { 0 });
         }
     }
 

@@ -62,7 +62,7 @@ public class Extract3DModel : IExternalCommand
         }
     }
 
-    private static void ShowPane(UIApplication app)
+    internal static void ShowPane(UIApplication app)
     {
         try
         {

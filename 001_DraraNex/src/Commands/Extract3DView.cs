@@ -26,7 +26,7 @@ public class Extract3DView : IExternalCommand
         }
         try
         {
-            new ShowWebAppCommand().Execute(commandData, ref message, elements);
+            Extract3DModel.ShowPane(commandData.Application);
             var image = RevitCapture.Render(uidoc.Document, uidoc, "current", null!, new List<Element>(), null!, MaxDimension, "png");
             Logger.Info($"Extract 3D View: {view.Name}, {image.Width}x{image.Height}, {image.Bytes.Length} bytes");
             Send(view.Name, image);

@@ -22,7 +22,7 @@ public sealed class V2Host
     /// <summary>The folder this session's exports are written in, named by a hash of the host's
     /// identity since the page chooses it.</summary>
     public string ExportPath => Path.Combine(Path.GetTempPath(), DraraNex.Bridge.BuildIdentity.StateFolder, "v2-exports",
-        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Kind + "/" + BridgeInstanceId + "/" + SessionId)))[..16].ToLowerInvariant());
+        CaptureData.Sha256Hex(System.Text.Encoding.UTF8.GetBytes(Kind + "/" + BridgeInstanceId + "/" + SessionId))[..16]);
 
     /// <summary>
     /// All three fields must match exactly, and a null other gives false. For example, equal kind

@@ -1,6 +1,6 @@
 // Plain stand-in for the web app's upload server (the web app's server is not rebuilt here). On
 // loopback it answers POST /models-uploadFromPlugin (begin and confirm, Bearer token checked against
-// the tokens it was given), takes the GLB by PUT at the upload_url it handed out, and keeps the bytes
+// the tokens it was given or, with a sign-in stand-in, the ID tokens that one holds live), takes the GLB by PUT at the upload_url it handed out, and keeps the bytes
 // in a folder, so a run can read back what arrived.
 using System.Net;
 using System.Text;
@@ -12,15 +12,18 @@ namespace DraraNex.Stubs;
 public sealed class UploadServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly HashSet<string> _tokens;
+    private readonly Func<string, bool> _accepts;
     private readonly Dictionary<string, long> _announced = new();
     private int _next;
 
     public UploadServer(string folder, params string[] acceptedTokens)
+        : this(folder, new HashSet<string>(acceptedTokens).Contains) { }
+
+    public UploadServer(string folder, Func<string, bool> accepts)
     {
         Folder = folder;
         Directory.CreateDirectory(folder);
-        _tokens = new HashSet<string>(acceptedTokens);
+        _accepts = accepts;
         var port = FreePort();
         BaseUrl = $"http://127.0.0.1:{port}";
         _listener.Prefixes.Add(BaseUrl + "/");
@@ -36,7 +39,7 @@ public sealed class UploadServer : IDisposable
 
     public string StoredPath(string modelId) => Path.Combine(Folder, modelId + ".glb");
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -72,7 +75,7 @@ public sealed class UploadServer : IDisposable
         }
         if (request.HttpMethod != "POST" || path != "/models-uploadFromPlugin") { Reply(context.Response, 404, new JsonObject { ["error"] = "not found" }); return; }
         var auth = request.Headers["Authorization"] ?? "";
-        if (!auth.StartsWith("Bearer ") || !_tokens.Contains(auth["Bearer ".Length..])) { Reply(context.Response, 401, new JsonObject { ["error"] = "unauthenticated" }); return; }
+        if (!auth.StartsWith("Bearer ") || !_accepts(auth["Bearer ".Length..])) { Reply(context.Response, 401, new JsonObject { ["error"] = "unauthenticated" }); return; }
         using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
         var body = JsonNode.Parse(reader.ReadToEnd()) as JsonObject ?? new JsonObject();
         switch (body["action"]?.ToString())
@@ -101,7 +104,7 @@ public sealed class UploadServer : IDisposable
         }
     }
 
-    private static void Reply(HttpListenerResponse response, int status, JsonObject body)
+    internal static void Reply(HttpListenerResponse response, int status, JsonObject body)
     {
         var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
         response.StatusCode = status;

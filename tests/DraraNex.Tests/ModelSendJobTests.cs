@@ -23,16 +23,27 @@ public class ModelSendJobTests : IDisposable
         if (_config is null) File.Delete(PluginConfig.ConfigFilePath); else File.WriteAllText(PluginConfig.ConfigFilePath, _config);
         PluginConfig.Reload();
         if (Directory.Exists(_uploads)) Directory.Delete(_uploads, true);
+        _signIn.Dispose();
+    }
+
+    private readonly SignInServer _signIn = new(TimeSpan.FromHours(1), ("ann@example.com", "ann-pass"));
+
+    /// <summary>A user signed in at the sign-in stand-in, as the page signs its user in.</summary>
+    internal static async Task<HostSignIn> SignedIn(SignInServer signIn)
+    {
+        var user = new HostSignIn(signIn.BaseUrl);
+        Assert.True(await user.SignInAsync("ann@example.com", "ann-pass"));
+        return user;
     }
 
     [Fact]
     public async Task Send_uploads_the_exported_glb_and_confirms_it()
     {
-        using var server = new UploadServer(_uploads, "tok");
+        using var server = new UploadServer(_uploads, _signIn.IsValid);
         Program.PointApiAtThisMachine(server.BaseUrl);
         var pane = new HostPane();
 
-        await Send.Sender(pane, new HostToken("tok", null)).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
+        await Send.Sender(pane, await SignedIn(_signIn)).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
 
         var id = Assert.Single(server.Confirmed);
         var stored = File.ReadAllBytes(server.StoredPath(id));
@@ -42,27 +53,32 @@ public class ModelSendJobTests : IDisposable
     }
 
     [Fact]
-    public async Task A_rejected_token_is_refreshed_once_and_the_send_goes_on()
+    public async Task An_expired_token_is_refreshed_once_and_the_send_goes_on()
     {
-        using var server = new UploadServer(_uploads, "fresh");
+        using var server = new UploadServer(_uploads, _signIn.IsValid);
         Program.PointApiAtThisMachine(server.BaseUrl);
+        var user = await SignedIn(_signIn);
+        _signIn.Expire(user.Read()!);
 
-        await Send.Sender(new HostPane(), new HostToken("stale", "fresh")).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
+        await Send.Sender(new HostPane(), user).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
 
         Assert.Single(server.Confirmed);
         Assert.Equal(4, server.Requests.Count); // begin refused, begin, PUT, confirm
     }
 
     [Fact]
-    public async Task Without_a_token_or_a_3D_view_nothing_is_sent_and_the_pane_hears_why()
+    public async Task Without_a_signed_in_user_or_a_3D_view_nothing_is_sent_and_the_pane_hears_why()
     {
-        using var server = new UploadServer(_uploads, "tok");
+        using var server = new UploadServer(_uploads, _signIn.IsValid);
         Program.PointApiAtThisMachine(server.BaseUrl);
         var unsigned = new HostPane();
         var flat = new HostPane();
 
-        await Send.Sender(unsigned, new HostToken(null, null)).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
-        await Send.Sender(flat, new HostToken("tok", null)).Start(Send.Request(null));
+        var refused = new HostSignIn(_signIn.BaseUrl);
+        Assert.False(await refused.SignInAsync("ann@example.com", "wrong"));
+
+        await Send.Sender(unsigned, refused).Start(Send.Request((View3D)StandInModel.Open().ActiveView));
+        await Send.Sender(flat, await SignedIn(_signIn)).Start(Send.Request(null));
 
         Assert.Contains("sign in", unsigned.Posts.Single().Data["error"]!.ToString());
         Assert.Contains("3D view", flat.Posts.Single().Data["error"]!.ToString());

@@ -2,6 +2,7 @@ using System.Net.Http;
 using Autodesk.Revit.DB;
 using DraraNex.ExampleHost;
 using DraraNex.ModelExport.Core.Sending;
+using DraraNex.Stubs;
 using Xunit;
 
 namespace DraraNex.Tests;
@@ -26,7 +27,8 @@ public class ModelSenderFailureTests
     {
         var pane = new HostPane();
         var http = new Answers(replies);
-        var sender = new ModelSender(http, new HostToken("tok", null), pane, new HostDialog(), TimeProvider.System, new HostLog());
+        using var signIn = new SignInServer(TimeSpan.FromHours(1), ("ann@example.com", "ann-pass"));
+        var sender = new ModelSender(http, await ModelSendJobTests.SignedIn(signIn), pane, new HostDialog(), TimeProvider.System, new HostLog());
         await sender.Start(new ModelSendRequest
         {
             ApiBaseUrl = "http://localhost:1",

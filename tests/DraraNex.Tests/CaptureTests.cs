@@ -1,0 +1,30 @@
+using Autodesk.Revit.UI;
+using DraraNex.Bridge.V2;
+using DraraNex.ExampleHost;
+using Xunit;
+
+namespace DraraNex.Tests;
+
+/// <summary>A capture: the view exported as an image zoomed onto the elements asked for, read back
+/// for its format and size and sent in chunks; elements that are not in the document are refused.</summary>
+public class CaptureTests
+{
+    [Fact]
+    public void A_view_zoomed_to_an_element_comes_back_as_an_image_in_chunks_and_an_unknown_element_is_refused()
+    {
+        var doc = StandInModel.Open();
+        var wall = doc.Elements.First(e => e.Name == "Wall A");
+
+        var zoom = RevitCapture.Resolve(doc, new[] { wall.Id.Value.ToString() });
+        var image = RevitCapture.Render(doc, new UIDocument(doc), "active", null!, zoom, null!, 800, "png");
+
+        Assert.Equal(("png", image.Width, image.Height), CaptureData.ImageInfo(image.Bytes));
+        Assert.Contains("zoomed to 1 element(s)", image.What);
+        var chunks = CaptureData.Chunks(image.Bytes, 64);
+        Assert.Equal(image.Bytes, chunks.SelectMany(Convert.FromBase64String).ToArray());
+
+        var refused = Assert.Throws<RevitCapture.Refusal>(() => RevitCapture.Resolve(doc, new[] { "999999", "wall" }));
+        Assert.Equal("NOT_FOUND", refused.Code);
+        Assert.Contains("999999, wall", refused.Message);
+    }
+}

@@ -25,7 +25,7 @@ public sealed class SignInServer : IDisposable
         BaseUrl = $"http://127.0.0.1:{UploadServer.FreePort()}";
         _listener.Prefixes.Add(BaseUrl + "/");
         _listener.Start();
-        _ = Task.Run(Serve);
+        _ = Task.Run(() => UploadServer.Serve(_listener, Answer));
     }
 
     public string BaseUrl { get; }
@@ -38,18 +38,6 @@ public sealed class SignInServer : IDisposable
     public void Expire(string idToken)
     {
         lock (_idTokens) if (_idTokens.ContainsKey(idToken)) _idTokens[idToken] = DateTimeOffset.MinValue;
-    }
-
-    private async Task Serve()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            try { Answer(context); }
-            catch (Exception ex) { UploadServer.Reply(context.Response, 500, new JsonObject { ["error"] = ex.Message }); }
-        }
     }
 
     private void Answer(HttpListenerContext context)

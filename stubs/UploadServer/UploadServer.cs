@@ -28,7 +28,7 @@ public sealed class UploadServer : IDisposable
         BaseUrl = $"http://127.0.0.1:{port}";
         _listener.Prefixes.Add(BaseUrl + "/");
         _listener.Start();
-        _ = Task.Run(Serve);
+        _ = Task.Run(() => Serve(_listener, Answer));
     }
 
     public string BaseUrl { get; }
@@ -48,14 +48,15 @@ public sealed class UploadServer : IDisposable
         return port;
     }
 
-    private async Task Serve()
+    /// <summary>Answers the listener's requests one by one until it closes; a throw is a 500.</summary>
+    internal static async Task Serve(HttpListener listener, Action<HttpListenerContext> answer)
     {
-        while (_listener.IsListening)
+        while (listener.IsListening)
         {
             HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
+            try { context = await listener.GetContextAsync(); }
             catch (Exception) { return; }
-            try { Answer(context); }
+            try { answer(context); }
             catch (Exception ex) { Reply(context.Response, 500, new JsonObject { ["error"] = ex.Message }); }
         }
     }

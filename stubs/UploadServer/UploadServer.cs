@@ -1,7 +1,7 @@
 // Plain stand-in for the web app's upload server (the web app's server is not rebuilt here). On
-// loopback it answers POST /models-uploadFromPlugin (begin and confirm, Bearer token checked against
-// the tokens it was given or, with a sign-in stand-in, the ID tokens that one holds live), takes the GLB by PUT at the upload_url it handed out, and keeps the bytes
-// in a folder, so a run can read back what arrived.
+// loopback it answers POST /models-uploadFromPlugin (begin and confirm, the Bearer token checked by
+// the sign-in stand-in, which knows the ID tokens that are live), takes the GLB by PUT at the
+// upload_url it handed out, and keeps the bytes in a folder, so a run can read back what arrived.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -15,9 +15,6 @@ public sealed class UploadServer : IDisposable
     private readonly Func<string, bool> _accepts;
     private readonly Dictionary<string, long> _announced = new();
     private int _next;
-
-    public UploadServer(string folder, params string[] acceptedTokens)
-        : this(folder, new HashSet<string>(acceptedTokens).Contains) { }
 
     public UploadServer(string folder, Func<string, bool> accepts)
     {

@@ -25,10 +25,11 @@ public class CSharpCompilerTests
     }
 
     [Fact]
-    public void A_plan_the_screen_or_the_compiler_refuses_gets_no_image_and_a_throw_is_a_runtime_error()
+    public void A_plan_the_screen_the_type_caps_or_the_compiler_refuses_gets_no_image_and_a_throw_is_a_runtime_error()
     {
         var screened = CSharpCompiler.Compile("System.IO.File.Delete(\"/tmp/model.rvt\"); return null;", Revit, [], null);
         var broken = CSharpCompiler.Compile("return nothingHere;", Revit, [], null);
+        var heavy = CSharpCompiler.Compile("var t = (" + string.Join(",", Enumerable.Repeat("1m", 300)) + "); return t.Item1;", Revit, [], null);
         var throwing = CSharpCompiler.Compile("throw new System.InvalidOperationException(\"no\");", Revit, [], null);
         var run = CSharpCompiler.Run(throwing.Image, [new Document(), null], 5000, _ => { });
 
@@ -36,6 +37,8 @@ public class CSharpCompilerTests
         Assert.True(screened.Screen.Blocked);
         Assert.Equal("COMPILE_ERROR", broken.ReasonCode);
         Assert.StartsWith("line 1:", broken.Message);
+        Assert.Null(heavy.Image);
+        Assert.Contains("more than 4096 bytes", heavy.Message);
         Assert.Equal("RUNTIME_ERROR", run.ReasonCode);
     }
 

@@ -1,7 +1,8 @@
 /*
  * Compiles a page's C# snippet with Roslyn and runs the image. Compile wraps the code as the body
- * of one static method whose parameters the profile names, screens it (CSharpScreen's syntax and
- * semantic passes, then the host policy when the profile carries one) and emits it; a snippet the
+ * of one static method whose parameters the profile names, checks it on BigStack's thread (TypeCap's
+ * caps, CSharpScreen's syntax and semantic passes, then the host policy when the profile carries
+ * one) and emits it; a snippet the
  * compiler or the screen refuses comes back with COMPILE_ERROR and no image. Run loads the image
  * into a collectible context (with its symbols, when given), sets the library helpers' hooks, calls
  * the method with the host's arguments, hands its value to the caller, and answers RUNTIME_ERROR
@@ -39,12 +40,26 @@ public static class CSharpCompiler
 
         var body = tree.GetRoot().DescendantNodes().OfType<MethodDeclarationSyntax>().Single(m => m.Identifier.Text == MethodName).Body!;
         var model = compilation.GetSemanticModel(tree);
-        var findings = CSharpScreen.ScreenSyntax(body).Concat(CSharpScreen.ScreenSemantics(body, model)).ToList();
-        if (profile.Policy is { } policy)
+        // The check (the type caps, the screen's passes, the policy) runs on BigStack's thread with
+        // its deadline; types past the caps end it before the screen reads them.
+        List<ScreenFinding> findings;
+        string? tooLarge;
+        try
         {
-            var verdict = CyriTra.CodePolicy.Check(body, model, policy, consents, policyMode ?? policy.Mode);
-            findings.AddRange(verdict.Refusals.Select(f => new ScreenFinding(f.Rule, f.Match)));
+            (tooLarge, findings) = BigStack.Run(() =>
+            {
+                if (TypeCap.Check(body, model) is { } cap) return (cap, new List<ScreenFinding>());
+                var found = CSharpScreen.ScreenSyntax(body).Concat(CSharpScreen.ScreenSemantics(body, model)).ToList();
+                if (profile.Policy is { } policy)
+                {
+                    var verdict = CyriTra.CodePolicy.Check(body, model, policy, consents, policyMode ?? policy.Mode);
+                    found.AddRange(verdict.Refusals.Select(f => new ScreenFinding(f.Rule, f.Match)));
+                }
+                return ((string?)null, found);
+            });
         }
+        catch (CompileTimedOut e) { return Refused(e.Message, new ScreenResult(false, []), clock); }
+        if (tooLarge is not null) return Refused(tooLarge, new ScreenResult(false, []), clock);
         // The two screen passes and the policy can name the same finding; it is kept once.
         findings = CSharpScreen.Dedupe(findings);
         var screen = new ScreenResult(findings.Count > 0, findings);
@@ -62,8 +77,11 @@ public static class CSharpCompiler
     /// <summary>Compiles an empty snippet so the compiler is loaded before the first real command; the failure's text, or null.</summary>
     public static string? WarmUp(CodeProfile profile)
     {
+        // The warm-up's own check keeps the cold deadline; the checks after it get the warm one.
+        BigStack.BeginWarmUp();
         try { var warm = Compile("", profile, [], null); return warm.Ok ? null : warm.Message; }
         catch (Exception e) { return e.Message; }
+        finally { BigStack.EndWarmUp(); }
     }
 
     private static CompileResult Refused(string message, ScreenResult screen, Stopwatch clock) =>

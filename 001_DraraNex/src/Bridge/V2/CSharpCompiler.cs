@@ -2,8 +2,8 @@
  * Compiles a page's C# snippet with Roslyn and runs the image. Compile wraps the code as the body
  * of one static method whose parameters the profile names, checks it on BigStack's thread (TypeCap's
  * caps, CSharpScreen's syntax and semantic passes, then the host policy when the profile carries
- * one) and emits it; a snippet the
- * compiler or the screen refuses comes back with COMPILE_ERROR and no image. Run loads the image
+ * one) and emits it; a snippet the compiler or the check refuses comes back with COMPILE_ERROR and
+ * no image. Run loads the image
  * into a collectible context (with its symbols, when given), sets the library helpers' hooks, calls
  * the method with the host's arguments, hands its value to the caller, and answers RUNTIME_ERROR
  * for a throw and TIME_BUDGET for a run that outlasted its budget.

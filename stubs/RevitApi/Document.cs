@@ -207,10 +207,10 @@ namespace Autodesk.Revit.DB
         public void ExportImage(ImageExportOptions options)
         {
             var ext = options.HLRandWFViewsFileType == ImageFileType.PNG ? ".png" : ".jpg";
-            // Not a renderer: a PNG export is a blank 32x32 placeholder image.
+            // Not a renderer: a PNG or JPEG export is a blank 32x32 placeholder image.
             File.WriteAllBytes(options.FilePath.EndsWith(ext) ? options.FilePath : options.FilePath + ext, ext == ".png"
                 ? Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAACAAAAAgCAYAAABzenr0AAAAGklEQVR42u3BAQEAAACCIP+vbkhAAQAAAO8GECAAAcm1w7EAAAAASUVORK5CYII=")
-                : new byte[] { 0 });
+                : Convert.FromBase64String("/9j/2wBDAAEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQH/wAALCAAgACABAREA/8QAFAABAAAAAAAAAAAAAAAAAAAAAP/EABQQAQAAAAAAAAAAAAAAAAAAAAD/2gAIAQEAAD8AAAAAAP/Z"));
         }
     }
 

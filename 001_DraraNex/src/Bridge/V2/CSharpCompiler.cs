@@ -5,8 +5,9 @@
  * one) and emits it; a snippet the compiler or the check refuses comes back with COMPILE_ERROR and
  * no image. Run loads the image
  * into a collectible context (with its symbols, when given), sets the library helpers' hooks, calls
- * the method with the host's arguments, hands its value to the caller, and answers RUNTIME_ERROR
- * for a throw and TIME_BUDGET for a run that outlasted its budget.
+ * the method with the host's arguments, hands its value to the caller, reports the views the
+ * snippet asked open_view for, and answers RUNTIME_ERROR for a throw, RESULT_NOT_SERIALIZABLE for a
+ * returned value that failed while it was read, and TIME_BUDGET for a run that outlasted its budget.
  */
 using System.Diagnostics;
 using System.Reflection;
@@ -110,8 +111,18 @@ public static class CSharpCompiler
             }
             if (budgetMs > 0 && clock.ElapsedMilliseconds > budgetMs)
                 return new RunResult { ReasonCode = "TIME_BUDGET", Message = $"the code ran {clock.ElapsedMilliseconds} ms; the budget is {budgetMs} ms", ElapsedMs = clock.ElapsedMilliseconds };
-            result(value);
-            return new RunResult { Value = value, ElapsedMs = clock.ElapsedMilliseconds };
+            try { result(value); }
+            catch (ResultJson.ReturnedValueFailed ex)
+            {
+                return new RunResult { ReasonCode = "RESULT_NOT_SERIALIZABLE", Message = "the returned value could not be read: " + ex.Message, ElapsedMs = clock.ElapsedMilliseconds };
+            }
+            // open_view's requests, read back from the helper fields; the host opens the view after the run.
+            return new RunResult
+            {
+                Value = value, ElapsedMs = clock.ElapsedMilliseconds,
+                ViewRequest = library?.GetField(CodeProfile.ViewRequestField)?.GetValue(null),
+                ViewRequests = library?.GetField(CodeProfile.ViewRequestsField)?.GetValue(null) as int? ?? 0,
+            };
         }
         finally { context.Unload(); }
     }

@@ -14,14 +14,20 @@ public static class CadV2Io
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
-    /// <summary>Records in the session's export folder which command exported what from which document.</summary>
-    public static void WriteManifest(V2Host host, string commandId, string documentKey, string kind)
+    /// <summary>Records in the session's export folder which command exported what from which document,
+    /// and where the model stands on the earth when that is known.</summary>
+    public static void WriteManifest(V2Host host, string commandId, string documentKey, string kind, Export.ModelGeo? geo = null)
     {
         Directory.CreateDirectory(host.ExportPath);
         var manifest = new JsonObject
         {
             ["commandId"] = commandId, ["document"] = documentKey, ["kind"] = kind,
             ["writtenAt"] = DateTimeOffset.UtcNow.ToString("O"),
+            ["geo"] = geo is null ? null : new JsonObject
+            {
+                ["latitude"] = geo.Latitude, ["longitude"] = geo.Longitude, ["rotationDegrees"] = geo.RotationDegrees,
+                ["source"] = geo.Source, ["placeName"] = geo.PlaceName,
+            },
         };
         File.WriteAllText(Path.Combine(host.ExportPath, $"manifest-{commandId}.json"), manifest.ToJsonString());
     }

@@ -33,18 +33,24 @@ public sealed class CodeProfile
     /// the field name out, so the two must keep the same value.
     /// </summary>
     public const string FindHook = "Find";
+    /// <summary>The fields open_view writes: the last view asked for and how many were asked for;
+    /// the compiler reads them back after the run.</summary>
+    public const string ViewRequestField = "ViewRequest";
+    public const string ViewRequestsField = "ViewRequests";
 
     /// <summary>The helper delegates' declarations, typed per host.</summary>
     public static string LibraryHelperTypes(string familyType, string symbolType) =>
         "public static class __Library {\n" +
         $"  public static System.Func<string, {familyType}> {LoadFamilyHook}; public static System.Func<string, string, {symbolType}> {LoadSymbolHook};\n" +
-        "  public static System.Func<string, System.Collections.Generic.IReadOnlyList<string>> Find;\n}\n";
+        "  public static System.Func<string, System.Collections.Generic.IReadOnlyList<string>> Find;\n" +
+        $"  public static object {ViewRequestField}; public static int {ViewRequestsField};\n}}\n";
 
     /// <summary>The helper methods' bodies (inside the class), typed per host.</summary>
     public static string LibraryHelperMethods(string familyType, string symbolType) =>
         $"  private static {familyType} LoadLibraryFamily(string libraryRelativePath) {{ if (__Library.{LoadFamilyHook} == null) throw new System.InvalidOperationException(\"LoadLibraryFamily is not available in this command; a write the user accepted may load a family.\"); return __Library.{LoadFamilyHook}(libraryRelativePath); }}\n" +
         $"  private static {symbolType} LoadLibraryFamilySymbol(string libraryRelativePath, string typeName) {{ if (__Library.{LoadSymbolHook} == null) throw new System.InvalidOperationException(\"LoadLibraryFamilySymbol is not available in this command; a write the user accepted may load a family.\"); return __Library.{LoadSymbolHook}(libraryRelativePath, typeName); }}\n" +
-        $"  private static System.Collections.Generic.IReadOnlyList<string> FindLibraryFamilies(string nameContains) {{ if (__Library.{FindHook} == null) throw new System.InvalidOperationException(\"FindLibraryFamilies is not available in this command.\"); return __Library.{FindHook}(nameContains); }}\n";
+        $"  private static System.Collections.Generic.IReadOnlyList<string> FindLibraryFamilies(string nameContains) {{ if (__Library.{FindHook} == null) throw new System.InvalidOperationException(\"FindLibraryFamilies is not available in this command.\"); return __Library.{FindHook}(nameContains); }}\n" +
+        $"  private static void open_view(object view) {{ __Library.{ViewRequestField} = view; __Library.{ViewRequestsField}++; }}\n";
 
     /// <summary>The namespaces a Revit snippet is compiled with.</summary>
     public static readonly IReadOnlyList<string> RevitUsings =

@@ -280,7 +280,7 @@ internal sealed class CameraGuard
     /// <summary>
     /// Name of the transactions that Reinstate and SetBack open, so these undo steps are labelled.
     /// </summary>
-    public const string PutBackLabel = "Interstitial AI: camera put back";
+    public const string PutBackLabel = CadV2.LabelPrefix + "camera put back";
     private sealed class Before { public string Name = ""; public ViewOrientation3D? Current, Saved; }
     /// <summary>
     /// Snapshot keyed by view id value. Views that threw while Take read them are absent, so Moved

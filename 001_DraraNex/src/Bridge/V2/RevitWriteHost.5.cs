@@ -253,6 +253,7 @@ public sealed partial class RevitWriteHost
             }
             try { item(app); } catch (Exception e) { DevBuildLog.Write("v2 work item failed: " + e); }
         }
+        CheckUndoTimeout();
         lock (_lock) {
             if (_work.Count == 0 && _pendingUndo is null) Nudge(false);
         }

@@ -299,7 +299,7 @@ public sealed partial class RevitWriteHost
         // A foreign commit made outside any v2 command, whose transactions
         // are not all labelled by this host, is forgotten as a non-v2 edit.
         if (observation.ForeignCommit && _inCommand == null
-            && !names.All(n => n.StartsWith("Contoso Assistant: ", StringComparison.Ordinal)))
+            && !names.All(n => n.StartsWith(CadV2.LabelPrefix, StringComparison.Ordinal)))
             ForgetForeign(doc, key, added, modified, deleted);
 
         PendingUndo? pending;

@@ -230,7 +230,7 @@ partial class RevitWriteHost
             // Awaited before the manifest is written and before the writer's DataStream is wrapped
             // as content below.
             await writer.DisposeAsync().ConfigureAwait(false);
-            CadV2Io.WriteManifest(job.Host, m.CommandId, job.Key, "export");
+            CadV2Io.WriteManifest(job.Host, m.CommandId, job.Key, "export", geo);
             // The report takes its own clock reading; the send call below receives a later one.
             var report = new ModelExportReport
             {

@@ -28,7 +28,7 @@ partial class RevitWriteHost
         {
             Reject(host, m.Id, m.CommandId, kind, m.Document, m.Host, "NOT_FOUND", record == null
                 ? $"no snapshot {m.SnapshotId} of this document is known; nothing was restored"
-                : $"snapshot {m.SnapshotId} is missing or damaged on disk; nothing was restored");
+                : $"snapshot {m.SnapshotId} is missing or damaged on disk; nothing was restored", true);
             return;
         }
         LostEdits lost = _tracker.LostEditsSince(record.Mark);
@@ -36,7 +36,7 @@ partial class RevitWriteHost
         {
             Reject(host, m.Id, m.CommandId, kind, m.Document, m.Host, "LOST_EDITS",
                 $"returning to snapshot {record.Id} discards {lost.Count} edit(s) made since it; send acceptLostEdits {lost.Count} to confirm; nothing was restored",
-                lostEdits: lost);
+                true, lostEdits: lost);
             return;
         }
 
@@ -45,14 +45,25 @@ partial class RevitWriteHost
         try { (restorePath, ondiskPath) = _snapshots.PrepareRestore(record, own); }
         catch (Exception ex) when (ex is SnapshotException or IOException or UnauthorizedAccessException)
         {
-            Reject(host, m.Id, m.CommandId, kind, m.Document, m.Host, "INTERNAL", ex.Message + "; nothing was restored");
+            Reject(host, m.Id, m.CommandId, kind, m.Document, m.Host, "INTERNAL", ex.Message + "; nothing was restored", true);
             return;
         }
 
         // Revit cannot close the active document, so the restore copy is opened and made active
         // first; the document with the discarded edits is then closed without saving.
-        Document restored = app.OpenAndActivateDocument(restorePath).Document;
-        doc.Close(false);
+        Document restored;
+        try
+        {
+            restored = app.OpenAndActivateDocument(restorePath).Document;
+            doc.Close(false);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            // Which documents are open now is not known, so the receipt says the state is unknown.
+            Reject(host, m.Id, m.CommandId, kind, m.Document, m.Host, "INTERNAL",
+                $"the snapshot could not be opened in place of the document ({ex.Message}); the restore copy is at {restorePath}", true, true);
+            return;
+        }
 
         bool atOwn = false;
         string? saveError = null;

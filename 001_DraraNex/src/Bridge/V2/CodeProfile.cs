@@ -63,6 +63,7 @@ public sealed class CodeProfile
         Usings = RevitUsings,
         ReferencePaths = [.. RuntimeReferences(), revitApiPath, revitApiUiPath],
         PolicyHost = "revit",
+        Policy = CyriTra.PolicyData.Embedded("revit"),
         HelperTypes = LibraryHelperTypes("Autodesk.Revit.DB.Family", "Autodesk.Revit.DB.FamilySymbol"),
         HelperMethods = LibraryHelperMethods("Autodesk.Revit.DB.Family", "Autodesk.Revit.DB.FamilySymbol"),
     };

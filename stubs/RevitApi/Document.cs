@@ -32,6 +32,11 @@ namespace Autodesk.Revit.DB
         public string AsString() => Value;
         public string AsValueString() => Value;
         public bool Set(string v) { Value = v; return true; }
+        public double AsDouble() => double.TryParse(Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0;
+        public ElementId Id { get; set; } = ElementId.InvalidElementId;
+        /// <summary>The global parameter this parameter is bound to; the invalid id when none.</summary>
+        public ElementId GlobalParameter { get; set; } = ElementId.InvalidElementId;
+        public ElementId GetAssociatedGlobalParameter() => GlobalParameter;
     }
 
     public class Element
@@ -54,6 +59,9 @@ namespace Autodesk.Revit.DB
         public Dictionary<string, Parameter> Parameters { get; } = new();
         public BoundingBoxXYZ get_BoundingBox(View view) => Box;
         public Parameter LookupParameter(string name) => Parameters.TryGetValue(name, out var p) ? p : null;
+        public Parameter get_Parameter(BuiltInParameter parameter) => LookupParameter(parameter.ToString());
+        public IList<Parameter> GetOrderedParameters() => Parameters.Values.ToList();
+        public Location Location { get; set; }
         public ElementId GetTypeId() => ElementId.InvalidElementId;
         public IList<ElementId> GetDependentElements(ElementFilter filter) =>
             Document?.Elements.Where(e => e.OwnerViewId == Id && (filter == null || filter.Passes(e))).Select(e => e.Id).ToList() ?? new List<ElementId>();
@@ -72,7 +80,7 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element { }
     public class Material : Element { public Color Color { get; set; } = new(200, 200, 200); public int Transparency { get; set; } public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId; }
-    public class Level : Element { public double Elevation { get; set; } }
+    public class Level : Element { public double Elevation { get; set; } public double ProjectElevation => Elevation; }
     public class Wall : HostObject
     {
         public CurtainGrid CurtainGrid { get; set; }

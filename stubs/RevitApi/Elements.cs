@@ -16,12 +16,12 @@ namespace Autodesk.Revit.DB
     public class ExtrusionRoof : RoofBase { }
     public class CurtainSystem : HostObject { public CurtainGridSet CurtainGrids { get; } = new(); }
     public class HostedSweep : HostObject { }
-    public class ReferencePlane : Element { }
+    public class ReferencePlane : Element { public XYZ BubbleEnd { get; set; } = XYZ.Zero; public XYZ FreeEnd { get; set; } = XYZ.Zero; }
     public class Grid : Element { }
     public class FilterElement : Element { }
     public class CurveElement : Element { }
     public class DirectShape : Element { }
-    public class CurtainGridLine : Element { }
+    public class CurtainGridLine : Element { public Curve FullCurve { get; set; } }
     public class SketchPlane : Element { }
     public class Opening : Element { public Element Host { get; set; } }
     public class WallSweep : Element { public List<ElementId> HostIds { get; } = new(); public IList<ElementId> GetHostIds() => HostIds; }
@@ -46,6 +46,14 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetPanelIds() => Panels;
     }
     public class CurtainGridSet : List<CurtainGrid> { }
+
+    /// <summary>A straight line between two end points.</summary>
+    public class Curve { public XYZ[] Ends { get; init; } = { XYZ.Zero, XYZ.Zero }; public XYZ GetEndPoint(int index) => Ends[index]; }
+    public class Line : Curve { public static Line CreateBound(XYZ start, XYZ end) => new() { Ends = new[] { start, end } }; }
+    public class Location { }
+    public class LocationPoint : Location { public XYZ Point { get; set; } = XYZ.Zero; }
+    public class LocationCurve : Location { public Curve Curve { get; set; } }
+    public enum BuiltInParameter { WALL_BASE_OFFSET }
 
     public class Reference { public Reference(Element e) { ElementId = e.Id; } public ElementId ElementId { get; } }
     public class DimensionSegment { public bool IsLocked { get; set; } }

@@ -43,6 +43,35 @@ public class CSharpCompilerTests
     }
 
     [Fact]
+    public void A_plans_open_view_request_comes_back_and_a_returned_value_that_fails_while_read_is_not_serializable()
+    {
+        var doc = StandInModel.Open();
+        var opens = CSharpCompiler.Compile("open_view(\"nowhere\"); open_view(\"{3D}\"); return 1;", Revit, [], null);
+        var failing = CSharpCompiler.Compile("return Enumerable.Range(0, 2).Select(i => 1 / i);", Revit, [], null);
+
+        var run = CSharpCompiler.Run(opens.Image, [doc, null], 5000, _ => { });
+        var unread = CSharpCompiler.Run(failing.Image, [doc, null], 5000, v => ResultJson.Serialize(v, null, 40000, 5000));
+
+        Assert.True(run.Ok, run.Message);
+        Assert.Equal(2, run.ViewRequests);
+        Assert.Equal("{3D}", RevitViews.ResolveRequest(doc, run.ViewRequest).Name);
+        Assert.Equal("RESULT_NOT_SERIALIZABLE", unread.ReasonCode);
+    }
+
+    [Fact]
+    public void The_embedded_code_policy_refuses_what_is_off_its_lists_and_the_generated_code_and_lets_the_rest_through()
+    {
+        var offList = CSharpCompiler.Compile("return new System.Random(1).Next(5);", Revit, [], null);
+        var generated = CSharpCompiler.Compile("return __Library.Find;", Revit, [], null);
+        var listed = CSharpCompiler.Compile("var names = new List<string>(); foreach (var e in new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements()) names.Add(e.Name); return string.Join(\",\", names.OrderBy(n => n)) + Math.Max(1, 2);", Revit, [], null);
+
+        Assert.Equal("1", Revit.Policy!.Version);
+        Assert.Contains(offList.Screen.Findings, f => f.Rule == "net-list" && f.Match == "System.Random");
+        Assert.Contains(generated.Screen.Findings, f => f.Rule == "generated-internal");
+        Assert.True(listed.Ok, listed.Message);
+    }
+
+    [Fact]
     public void Library_families_are_found_for_any_plan_and_loaded_only_with_the_users_consent()
     {
         var library = Directory.CreateTempSubdirectory("draranex-library").FullName;

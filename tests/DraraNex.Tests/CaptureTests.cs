@@ -19,6 +19,7 @@ public class CaptureTests
         var image = RevitCapture.Render(doc, new UIDocument(doc), "active", null!, zoom, null!, 800, "png");
 
         Assert.Equal(("png", image.Width, image.Height), CaptureData.ImageInfo(image.Bytes));
+        Assert.Equal("jpeg", RevitCapture.Render(doc, new UIDocument(doc), "active", null!, zoom, null!, 800, "jpeg").Format);
         Assert.Contains("zoomed to 1 element(s)", image.What);
         var chunks = CaptureData.Chunks(image.Bytes, 64);
         Assert.Equal(image.Bytes, chunks.SelectMany(Convert.FromBase64String).ToArray());

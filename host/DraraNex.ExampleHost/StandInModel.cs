@@ -20,6 +20,14 @@ public static class StandInModel
         Box(doc, "Tree", BuiltInCategory.OST_Planting, null, 50, 50, 0, 53, 53, 15);
         var view = doc.Add(new View3D { Name = "{3D}" });
         doc.ActiveView = view;
+        // The element types and the solid fill pattern come after, so the elements above keep their ids.
+        foreach (var (type, names) in new[] { ("Brick Wall", new[] { "Wall A", "Wall B", "Wall C" }), ("Slab", new[] { "Floor" }),
+            ("Flat Roof", new[] { "Roof" }), ("Single Door", new[] { "Door" }), ("Oak", new[] { "Tree" }) })
+        {
+            var symbol = doc.Add(new FamilySymbol { Name = type });
+            foreach (var e in doc.Elements.OfType<FamilyInstance>().Where(e => names.Contains(e.Name)).ToList()) e.Symbol = symbol;
+        }
+        doc.Add(new FillPatternElement { Name = "<Solid fill>", Pattern = new FillPattern { IsSolidFill = true } });
         return doc;
     }
 

@@ -62,7 +62,7 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parameter) => LookupParameter(parameter.ToString());
         public IList<Parameter> GetOrderedParameters() => Parameters.Values.ToList();
         public Location Location { get; set; }
-        public ElementId GetTypeId() => ElementId.InvalidElementId;
+        public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
         public IList<ElementId> GetDependentElements(ElementFilter filter) =>
             Document?.Elements.Where(e => e.OwnerViewId == Id && (filter == null || filter.Passes(e))).Select(e => e.Id).ToList() ?? new List<ElementId>();
         /// <summary>The element's geometry: its triangles as one mesh under its material.</summary>
@@ -90,7 +90,7 @@ namespace Autodesk.Revit.DB
     }
     public class Family : Element { public bool IsInPlace { get; set; } }
     public class FamilySymbol : ElementType { public Family Family { get; set; } public string FamilyName => Family?.Name ?? ""; }
-    public class FamilyInstance : Element { public FamilySymbol Symbol { get; set; } public Element Host { get; set; } public Reference HostFace { get; set; } public FamilyInstance SuperComponent { get; set; } }
+    public class FamilyInstance : Element { public override ElementId GetTypeId() => Symbol?.Id ?? ElementId.InvalidElementId; public FamilySymbol Symbol { get; set; } public Element Host { get; set; } public Reference HostFace { get; set; } public FamilyInstance SuperComponent { get; set; } }
     public class RevitLinkInstance : Element { public Document GetLinkDocument() => null; public Transform GetTotalTransform() => Transform.Identity; }
     public class ProjectInfo : Element { }
     public class SiteLocation : Element { public double Latitude { get; set; } public double Longitude { get; set; } public string PlaceName { get; set; } = ""; }
@@ -304,7 +304,8 @@ namespace Autodesk.Revit.DB
     {
         private IEnumerable<Element> _items;
         public FilteredElementCollector(Document doc) { _items = doc.Elements.ToList(); }
-        public FilteredElementCollector(Document doc, ElementId viewId) { _items = doc.Elements.Where(e => e is not View && (!e.ViewSpecific || e.OwnerViewId == viewId)).ToList(); }
+        /// <summary>The elements visible in the view: not views, not another view's, not hidden in it.</summary>
+        public FilteredElementCollector(Document doc, ElementId viewId) { _items = doc.Elements.Where(e => e is not View && (!e.ViewSpecific || e.OwnerViewId == viewId) && !(doc.GetElement(viewId) is View v && v.IsHidden(e))).ToList(); }
         public FilteredElementCollector(Document doc, ElementId viewId, ElementId linkId) : this(doc, viewId) { }
         public FilteredElementCollector OfClass(Type t) { _items = _items.Where(t.IsInstanceOfType); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory c) { _items = _items.Where(e => e.Category?.BuiltInCategory == c); return this; }

@@ -17,9 +17,35 @@ namespace Autodesk.Revit.DB
     public enum PaperPlacementType { Center, LowerLeft, Margins }
     public enum PageOrientationType { Portrait, Landscape, Auto }
 
+    public enum ViewDuplicateOption { Duplicate, WithDetailing, AsDependent }
+
+    /// <summary>How a view draws one element: its surface pattern and colour.</summary>
+    public class OverrideGraphicSettings
+    {
+        public Color SurfaceForegroundPatternColor { get; private set; }
+        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
+    }
+    public class FillPattern { public bool IsSolidFill { get; set; } }
+    public class FillPatternElement : Element { public FillPattern Pattern { get; set; } = new(); public FillPattern GetFillPattern() => Pattern; }
+
     public class View : Element
     {
-        private readonly HashSet<ElementId> _hidden = new();
+        private HashSet<ElementId> _hidden = new();
+        private Dictionary<ElementId, OverrideGraphicSettings> _overrides = new();
+        /// <summary>A copy of the view, its settings and hidden elements included, added to the document.</summary>
+        public ElementId Duplicate(ViewDuplicateOption option)
+        {
+            var copy = (View)MemberwiseClone();
+            copy._hidden = new(_hidden);
+            copy._overrides = new(_overrides);
+            copy.Name = Name + " Copy 1";
+            copy.UniqueId = Guid.NewGuid().ToString();
+            return Document.Add(copy).Id;
+        }
+        public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) => _overrides[id] = settings;
+        public OverrideGraphicSettings GetElementOverrides(ElementId id) => _overrides.TryGetValue(id, out var s) ? s : new();
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
         public bool CanBePrinted { get; set; } = true;

@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using DraraNex.ExampleHost;
 using DraraNex.ModelExport;
 using DraraNex.ModelExport.Core;
+using DraraNex.ModelExport.Core.Sending;
 using DraraNex.Stubs;
 using DraraNex.Utils;
 using Xunit;
@@ -10,8 +11,8 @@ namespace DraraNex.Tests;
 
 /// <summary>
 /// Extract 3D Model: the view is exported through RevitModelExport and sent through ModelSender
-/// to the upload server stand-in, as the example host joins them. One class, so the runs that
-/// point PluginConfig at a server do not overlap.
+/// to the upload server stand-in, as the example host joins them; Extract 3D View with the saved
+/// settings. One class, so the runs that change PluginConfig do not overlap.
 /// </summary>
 public class ModelSendJobTests : IDisposable
 {
@@ -34,6 +35,29 @@ public class ModelSendJobTests : IDisposable
         var user = new HostSignIn(signIn.BaseUrl);
         Assert.True(await user.SignInAsync("ann@example.com", "ann-pass"));
         return user;
+    }
+
+    [Fact]
+    public void Extract_3D_View_renders_a_copy_in_the_saved_style_without_the_environment_and_posts_masks_by_type()
+    {
+        var doc = StandInModel.Open();
+        var view = (View3D)doc.ActiveView;
+        var tree = doc.Elements.First(e => e.Name == "Tree");
+        StandInModel.Box(doc, "Sign", BuiltInCategory.OST_GenericModel, null, 20, -0.2, 5, 20.3, 0, 5.3);
+        PluginConfig.Save(PluginConfig.ExportDisplayStyle.Wireframe, true, false, PluginConfig.CurrentLogLevel, 0.1, PluginConfig.MaskColorMode.PerType);
+        var pane = new HostPane();
+        var notReady = new HostPane { IsLoaded = false };
+
+        Assert.True(Commands.Extract3DView.Send(new Autodesk.Revit.UI.UIDocument(doc), view, pane));
+        Assert.False(Commands.Extract3DView.Send(new Autodesk.Revit.UI.UIDocument(doc), view, notReady));
+
+        var (action, card) = pane.Posts.Last();
+        Assert.Equal(("extractionComplete", "view", "Wireframe"), (action, (string?)card["kind"], (string?)card["displayStyle"]));
+        Assert.Equal(new long[] { tree.Id.Value }, card["hidden"]!.AsArray().Select(n => (long)n!));
+        var masks = card["masks"]!.AsArray().Select(m => ((string)m!["typeName"]!, m["elementIds"]!.AsArray().Count)).ToList();
+        Assert.Equal(new[] { ("Brick Wall", 3), ("Slab", 1), ("Flat Roof", 1), ("Single Door", 1) }, masks);
+        Assert.Equal((DisplayStyle.Shading, false, 1), (view.DisplayStyle, view.IsHidden(tree), doc.Elements.Count(e => e is View)));
+        Assert.Equal(("extractionError", ModelSender.PaneStillLoading), (notReady.Posts.Single().Action, (string?)notReady.Posts.Single().Data["error"]));
     }
 
     [Fact]

@@ -38,7 +38,7 @@ internal static class RevitModelSend
         new SendLog());
 
     /// <summary>The pane, which counts as loaded only once it is ready.</summary>
-    private sealed class Pane : IPane
+    internal sealed class Pane : IPane
     {
         /// <summary>
         /// False both when there is no pane and when the pane exists but is not ready.

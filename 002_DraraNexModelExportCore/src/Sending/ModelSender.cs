@@ -90,7 +90,7 @@ public sealed class ModelSender
     }
     if (!_pane.IsLoaded)
     {
-      Fail("The Contoso panel is still loading. Wait until it shows, then try again.");
+      Fail(PaneStillLoading);
       return null;
     }
     // The token is read once here. After that it only changes through the 401 refresh in
@@ -147,9 +147,13 @@ public sealed class ModelSender
     _dialog.Show(reason);
   }
 
-  private static JsonObject Card(JsonObject fields)
+  /// <summary>The refusal when the Pane is not ready; Extract 3D View gives it too.</summary>
+  public const string PaneStillLoading = "The Contoso panel is still loading. Wait until it shows, then try again.";
+
+  /// <summary>A card for the Pane: the fields, what was extracted (model or view) and from where.</summary>
+  public static JsonObject Card(JsonObject fields, string kind = "model")
   {
-    fields["kind"] = "model";
+    fields["kind"] = kind;
     fields["source"] = "Revit";
     return fields;
   }

@@ -243,7 +243,7 @@ namespace DraraNex.Bridge.V2
 
         /// <summary>A transaction used ONLY as a rollback envelope for temporary,
         /// never-committed view or crop changes.</summary>
-        private static Image InRolledBack(Document doc, string name, Func<Image> work)
+        internal static Image InRolledBack(Document doc, string name, Func<Image> work)
         {
             // The image is produced, and its bytes read, while the transaction is still open, so
             // it shows the temporary state; rollback follows in the finally block whether work

@@ -58,6 +58,11 @@ public class ModelSendJobTests : IDisposable
         Assert.Equal(new[] { ("Brick Wall", 3), ("Slab", 1), ("Flat Roof", 1), ("Single Door", 1) }, masks);
         Assert.Equal((DisplayStyle.Shading, false, 1), (view.DisplayStyle, view.IsHidden(tree), doc.Elements.Count(e => e is View)));
         Assert.Equal(("extractionError", ModelSender.PaneStillLoading), (notReady.Posts.Single().Action, (string?)notReady.Posts.Single().Data["error"]));
+
+        // With the view's own settings, its style and visibility apply.
+        PluginConfig.Save(PluginConfig.ExportDisplayStyle.Wireframe, true, true, PluginConfig.CurrentLogLevel);
+        Commands.Extract3DView.Send(new Autodesk.Revit.UI.UIDocument(doc), view, pane);
+        Assert.Equal(("Shading", 0), ((string?)pane.Posts.Last().Data["displayStyle"], pane.Posts.Last().Data["hidden"]!.AsArray().Count));
     }
 
     [Fact]

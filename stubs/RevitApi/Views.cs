@@ -45,7 +45,6 @@ namespace Autodesk.Revit.DB
             return Document.Add(copy).Id;
         }
         public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) => _overrides[id] = settings;
-        public OverrideGraphicSettings GetElementOverrides(ElementId id) => _overrides.TryGetValue(id, out var s) ? s : new();
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
         public bool CanBePrinted { get; set; } = true;

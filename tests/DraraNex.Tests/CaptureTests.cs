@@ -1,3 +1,4 @@
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using DraraNex.Bridge.V2;
 using DraraNex.ExampleHost;
@@ -27,5 +28,29 @@ public class CaptureTests
         var refused = Assert.Throws<RevitCapture.Refusal>(() => RevitCapture.Resolve(doc, new[] { "999999", "wall" }));
         Assert.Equal("NOT_FOUND", refused.Code);
         Assert.Contains("999999, wall", refused.Message);
+    }
+
+    [Fact]
+    public void A_plan_whose_crop_box_is_turned_is_cropped_around_the_whole_element()
+    {
+        var doc = StandInModel.Open();
+        var wall = doc.Elements.First(e => e.Name == "Wall A");
+        var level = doc.Add(new Level { Name = "Level 1" });
+        var plan = doc.Add(new ViewPlan { Name = "Level 1", GenLevel = level });
+        double c = Math.Cos(Math.PI / 6), s = Math.Sin(Math.PI / 6);
+        plan.CropBox = new BoundingBoxXYZ { Min = new XYZ(-100, -100, -100), Max = new XYZ(100, 100, 100),
+            Transform = new Transform { BasisX = new XYZ(c, s, 0), BasisY = new XYZ(-s, c, 0), BasisZ = XYZ.BasisZ } };
+
+        RevitCapture.Render(doc, new UIDocument(doc), "plan", null!, new() { wall }, null!, 800, "png");
+
+        // The stand-in's rollback restores the element table only, so the crop the capture set stays readable.
+        var crop = plan.CropBox;
+        foreach (var x in new[] { wall.Box.Min.X, wall.Box.Max.X })
+            foreach (var y in new[] { wall.Box.Min.Y, wall.Box.Max.Y })
+            {
+                var p = crop.Transform.Inverse.OfPoint(new XYZ(x, y, 0));
+                Assert.InRange(p.X, crop.Min.X, crop.Max.X);
+                Assert.InRange(p.Y, crop.Min.Y, crop.Max.Y);
+            }
     }
 }

@@ -200,7 +200,8 @@ namespace DraraNex.UI
                 }
 
                 // Parse JSON using System.Text.Json
-                var root = System.Text.Json.JsonDocument.Parse(jsonString).RootElement;
+                using var document = System.Text.Json.JsonDocument.Parse(jsonString);
+                var root = document.RootElement;
 
                 // A missing property gives false or null. A present property of the wrong JSON
                 // kind throws, which is logged and rethrown below.

@@ -98,10 +98,11 @@ namespace DraraNex.UI
             if (_isInitialized)
                 return;
 
-            await InitializeWebView();
-            // Set even when InitializeWebView failed, because that method catches and reports its
-            // own exceptions, so no later Loaded event retries.
+            // Set before the await, so a Loaded event raised while it runs does not start a second
+            // one, and kept when InitializeWebView fails, because that method catches and reports
+            // its own exceptions, so no later Loaded event retries.
             _isInitialized = true;
+            await InitializeWebView();
         }
 
         /// <summary>
@@ -205,19 +206,22 @@ namespace DraraNex.UI
                 };
                 webView.CoreWebView2.NewWindowRequested += (_, args) =>
                 {
-                    // Only a download request that opens a new window is launched externally.
-                    if (Origin.Decide(args.Uri) != WebAppOrigin.NavigationKind.ExternalDownload)
+                    // No request opens a WebView2 popup, which the navigation checks above would not
+                    // cover: payment and download links are launched externally, anything else is
+                    // blocked.
+                    args.Handled = true;
+                    var decision = Origin.Decide(args.Uri);
+                    if (decision is not (WebAppOrigin.NavigationKind.ExternalPayment or WebAppOrigin.NavigationKind.ExternalDownload))
                     {
-                        // Other new-window requests stay unhandled and fall to WebView2's default
-                        // behaviour.
+                        Logger.Warning("Blocked a new-window request that is not a payment or download link");
+                        UpdateStatusUI("Blocked untrusted navigation");
                         return;
                     }
 
-                    args.Handled = true;
                     Logger.Info("Opening https://webapp.example in the system browser (new window request)");
                     UpdateStatusUI("Opened in your browser");
                     var download = args.Uri;
-                    Dispatcher.BeginInvoke(() => OpenInSystemBrowser(download, WebAppOrigin.NavigationKind.ExternalDownload));
+                    Dispatcher.BeginInvoke(() => OpenInSystemBrowser(download, decision));
                 };
                 webView.CoreWebView2.NavigationCompleted += (_, args) =>
                 {

@@ -201,14 +201,14 @@ namespace DraraNex.Bridge.V2
                         || assignment.IsKind(SyntaxKind.SubtractAssignmentExpression))
                     && model.GetSymbolInfo(assignment.Left).Symbol is IEventSymbol)
                     findings.Add(new ScreenFinding("event subscription (outlives the command)", Short(assignment.ToString())));
-                // setting the active view cannot take effect inside the host's transaction
-                if (node is AssignmentExpressionSyntax { } plainAssignment
-                    && plainAssignment.IsKind(SyntaxKind.SimpleAssignmentExpression)
-                    && model.GetSymbolInfo(plainAssignment.Left).Symbol is IPropertySymbol viewSetter
-                    && viewSetter.ContainingType is not null
-                    && MetadataName(viewSetter.ContainingType) == "Autodesk.Revit.UI.UIDocument"
-                    && viewSetter.Name is "ActiveView" or "ActiveGraphicalView")
-                    findings.Add(new ScreenFinding(OpenViewRule, Short(node.ToString())));
+                // setting the active view cannot take effect inside the host's transaction, whatever
+                // assignment (plain, `??=` or a deconstruction) writes it
+                foreach (var viewTarget in WrittenBy(node))
+                    if (model.GetSymbolInfo(viewTarget).Symbol is IPropertySymbol viewSetter
+                        && viewSetter.ContainingType is not null
+                        && MetadataName(viewSetter.ContainingType) == "Autodesk.Revit.UI.UIDocument"
+                        && viewSetter.Name is "ActiveView" or "ActiveGraphicalView")
+                        findings.Add(new ScreenFinding(OpenViewRule, Short(node.ToString())));
                 // The switch picks one check per node kind. The write, event and view checks above
                 // run for every node regardless of its kind.
                 switch (node)

@@ -302,18 +302,18 @@ namespace DraraNex.Bridge.V2
         /// depth. A 3D view is framed with a section box instead.</summary>
         private static void Crop(View view, BoundingBoxXYZ box)
         {
-            // World corners are mapped into the crop box's coordinates, then reordered with Min
-            // and Max, because the transform can flip axes and turn the world minimum into a local
-            // maximum.
+            // All eight world corners are mapped into the crop box's coordinates and their extent
+            // taken, because the transform can turn or flip the axes, so the world minimum and
+            // maximum alone need not bound the box there.
             var current = view.CropBox;          // in the view's own coordinates
             var local = current.Transform.Inverse;
-            var a = local.OfPoint(box.Min);
-            var b = local.OfPoint(box.Max);
+            var corners = (from x in new[] { box.Min.X, box.Max.X } from y in new[] { box.Min.Y, box.Max.Y }
+                           from z in new[] { box.Min.Z, box.Max.Z } select local.OfPoint(new XYZ(x, y, z))).ToList();
             var cropped = new BoundingBoxXYZ
             {
                 Transform = current.Transform,
-                Min = new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), current.Min.Z),
-                Max = new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), current.Max.Z),
+                Min = new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), current.Min.Z),
+                Max = new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), current.Max.Z),
             };
             // The crop is switched on before the new box is set, so the view is framed by it even
             // when it was uncropped before.

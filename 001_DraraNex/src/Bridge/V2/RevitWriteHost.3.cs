@@ -486,7 +486,7 @@ public sealed partial class RevitWriteHost
                     }
                 }
                 catch { type = "(unreadable)"; }
-                shown.Add($"{id} {type} {category} pre-run {pre!.ClassOf(id)?.ToString() ?? "not indexed"}");
+                shown.Add($"{id} {type} {category} pre-run {pre?.ClassOf(id)?.ToString() ?? "not indexed"}");
             }
             DevBuildLog.Write($"v2 scope: {ids.Count} modified element(s) are no candidate (not checked): {string.Join("; ", shown)}{(ids.Count > 10 ? "; ..." : "")}");
         }

@@ -157,8 +157,8 @@ partial class RevitWriteHost
             DevBuildLog.Write($"v2 export_model {commandId}: collected {job.Walk.Count} element(s) ({job.Walk.Links} link(s)) by {job.Clock.ElapsedMilliseconds} ms, slice {job.Slicer.Slices}");
         }
 
-        // Read on each slice; a missing pane or dispatcher only becomes a failure when the slice
-        // has to yield.
+        // Read on each slice; a missing pane or dispatcher becomes a failure when the slice has to
+        // yield or hand the finished walk on, since both post back through it.
         Dispatcher? dispatcher = ((DispatcherObject)_pane)?.Dispatcher;
 
         // Stamps every failure receipt. Later it is subtracted from the final clock reading to
@@ -166,8 +166,8 @@ partial class RevitWriteHost
         long beforeMs = job.Clock.ElapsedMilliseconds;
 
         // A caught fault wins over any step. Changed, unlike the other step failures, leaves
-        // documentChanged unset. Finished fails only with zero triangles, and Yield only without a
-        // dispatcher. A null result lets the slice yield or hand off.
+        // documentChanged unset. Finished fails with zero triangles, and Finished and Yield fail
+        // without a dispatcher. A null result lets the slice yield or hand off.
         ReceiptPayload? failure
             = fault != null ? CadV2Export.FailedBy(commandId, fault, job.M.MaxBytes, beforeMs)
             : step switch
@@ -177,7 +177,7 @@ partial class RevitWriteHost
                 ExportStep.TooSlow => CadV2Export.Failed(commandId, "TIME_BUDGET", "One element is too large to send. Hide it and try again.", beforeMs, documentChanged: false),
                 ExportStep.TooLarge => CadV2Export.Failed(commandId, "INVALID_REQUEST", CadV2Export.TooLargeMessage(job.M.MaxBytes), beforeMs, documentChanged: false),
                 ExportStep.Finished when job.Walk.Writer.TriangleCount == 0 => CadV2Export.Failed(commandId, "NOT_FOUND", "There is no 3D geometry to send in this view.", beforeMs, documentChanged: false),
-                ExportStep.Yield when dispatcher == null => CadV2Export.Failed(commandId, "INTERNAL", "the export stopped: the Interstitial AI pane is gone", beforeMs, documentChanged: false),
+                ExportStep.Yield or ExportStep.Finished when dispatcher == null => CadV2Export.Failed(commandId, "INTERNAL", "the export stopped: the Interstitial AI pane is gone", beforeMs, documentChanged: false),
                 _ => null,
             };
         if (failure != null)
@@ -227,10 +227,6 @@ partial class RevitWriteHost
         // is posted back to the UI dispatcher.
         Task.Run(async () =>
         {
-            // Awaited before the manifest is written and before the writer's DataStream is wrapped
-            // as content below.
-            await writer.DisposeAsync().ConfigureAwait(false);
-            CadV2Io.WriteManifest(job.Host, m.CommandId, job.Key, "export", geo);
             // The report takes its own clock reading; the send call below receives a later one.
             var report = new ModelExportReport
             {
@@ -252,6 +248,10 @@ partial class RevitWriteHost
             ReceiptPayload verified;
             try
             {
+                // Awaited before the manifest is written and before the writer's DataStream is
+                // wrapped as content; a throw from either is answered like a failed send.
+                await writer.DisposeAsync().ConfigureAwait(false);
+                CadV2Io.WriteManifest(job.Host, m.CommandId, job.Key, "export", geo);
                 var content = new CadV2ExportContent(writer.DataStream);
                 verified = await _pane.V2ModelExportSentAsync(m.CommandId, job.Clock.ElapsedMilliseconds, content, report).ConfigureAwait(false);
                 DevBuildLog.Write(

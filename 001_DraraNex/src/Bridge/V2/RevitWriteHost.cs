@@ -96,12 +96,12 @@ public sealed partial class RevitWriteHost
                 "UNSUPPORTED", "payload.format must be pdf; nothing was exported", true, true);
             return;
         }
-        // The busy reply is marked not retryable; the log line records whether the running job has
+        // The busy reply is marked retryable; the log line records whether the running job has
         // answered yet and which worker signals it has seen.
         if (_documentJob is { } busy) {
             Answer(Rp("BUSY",
                 "Revit is busy with another export. Try again in a moment.",
-                false),
+                true),
                 $"the worker of {busy.M.CommandId} may still run " +
                 $"(its receipt went out {(busy.Answered ? $"{busy.AnsweredAtMs:0} ms after its admission" : "not yet")}; " +
                 $"{Signals(busy)})");

@@ -60,9 +60,9 @@ public sealed class UndoRun
 
     /// <summary>
     /// The time CheckTimeout measures from; it is cleared when an undo is accepted or a redo is
-    /// started.
+    /// started. Each posted command starts fresh, so it can go stale in its turn.
     /// </summary>
-    public void Posted(DateTime now) => PostedAt = now;
+    public void Posted(DateTime now) { PostedAt = now; Stale = false; }
 
     /// <summary>
     /// Revit performed an Undo: the expected unit alone moves the run on, anything else is redone.
@@ -116,7 +116,8 @@ public sealed class UndoRun
     /// <summary>True once, when a posted command has waited longer than the timeout.</summary>
     public bool CheckTimeout(DateTime now, int timeoutMs = TimeoutMs)
     {
-        // Stale stays set, so the timeout is reported only the first time it is crossed.
+        // Stale stays set until the next post, so the timeout is reported only the first time
+        // this command crosses it.
         if (Finished || Stale || !PostedAt.HasValue || (now - PostedAt.Value).TotalMilliseconds < timeoutMs)
             return false;
         Stale = true;

@@ -7,7 +7,7 @@ namespace DraraNex.ModelExport.Core
     /// image cannot be resolved.
     /// </summary>
     public sealed record BaseColourImage(
-        string Image,
+        string? Image,
         double Brightness,
         Rgb Colour,
         double Fade,

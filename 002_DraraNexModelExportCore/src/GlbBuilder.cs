@@ -391,17 +391,17 @@ public sealed class GlbBuilder
                     w.WriteNumber("index", imageIndex[texture.Image]);
                     w.WriteEndObject();
                 }
-                w.WriteNumber("metallicFactor", 0);
+                w.WriteNumber("metallicFactor", GlbMaterial.Metallic);
                 // Revit materials are generally diffuse.
-                w.WriteNumber("roughnessFactor", 0.9);
+                w.WriteNumber("roughnessFactor", GlbMaterial.Roughness);
                 w.WriteEndObject();
                 if (material.Texture?.Cutout == true)
                 {
                     // 0.5 is glTF's default cut-off.
                     w.WriteString("alphaMode", "MASK");
-                    w.WriteNumber("alphaCutoff", 0.5);
+                    w.WriteNumber("alphaCutoff", GlbMaterial.CutoutAlpha);
                 }
-                else if (opacity < 0.999)
+                else if (opacity < GlbMaterial.OpaqueAlpha)
                 {
                     w.WriteString("alphaMode", "BLEND");
                 }

@@ -43,9 +43,8 @@ public sealed class TextureImages(GlbBuilder builder, IEnumerable<string> folder
 
         // A lone picture without a stain, shown in full and without alpha, is embedded as it is
         // and only scaled by the brightness.
-        if (image != null && cutout == null && recipe.Fade >= 1)
-        if (recipe.Stain is null)
-        if (AsItIsImage(image) is { HasAlpha: false } bitmap)
+        if (image != null && cutout == null && recipe.Fade >= 1 && recipe.Stain is null
+            && AsItIsImage(image) is { HasAlpha: false } bitmap)
             return new TextureImage(bitmap.Image, recipe.Brightness, false,
                                     Scale(bitmap.Average, recipe.Brightness));
 
@@ -147,7 +146,7 @@ public sealed class TextureImages(GlbBuilder builder, IEnumerable<string> folder
         if (share is { Any: true } measured)
             _alpha.Add(FormattableString.Invariant($"'{comesFrom}': {100 * measured.Transparent:0.0} % cut, {100 * measured.InBetween:0.0} % in between -> ")
                      + (keepAlpha ? "cut-out"
-                        : measured.InBetween > 0.1 ? "in between, alpha dropped" : "opaque, alpha dropped"));
+                        : measured.InBetween > AlphaShare.MaxInBetween ? "in between, alpha dropped" : "opaque, alpha dropped"));
 
         var grid = (image ?? cutout!).Pixels;
         var bgra = new byte[grid.Width * grid.Height * 4];
@@ -257,7 +256,7 @@ public sealed class TextureImages(GlbBuilder builder, IEnumerable<string> folder
         var rowsAt = Math.Max(1, (4 << 20) / stride);          // ~4 MiB per read
         var band = new byte[stride * Math.Min(rowsAt, height)];
 
-        long transparent = 0, toTransparency = 0;
+        long transparent = 0, inBetween = 0;
         var any = false;
 
         for (var from = 0; from < height; from += rowsAt)
@@ -271,13 +270,13 @@ public sealed class TextureImages(GlbBuilder builder, IEnumerable<string> folder
             {
                 var a = value(band[at], band[at + 1], band[at + 2], band[at + 3]);
                 any |= a < 255;
-                if (a <= 16) transparent++;
-                else if (a < 240) toTransparency++;
+                if (a <= AlphaShare.TransparentUpTo) transparent++;
+                else if (a < AlphaShare.OpaqueFrom) inBetween++;
             }
         }
 
-        var pixels_ = (double)width * height;
-        return new AlphaShare(transparent / pixels_, toTransparency / pixels_, any);
+        var pixelCount = (double)width * height;
+        return new AlphaShare(transparent / pixelCount, inBetween / pixelCount, any);
     }
 
     // A frame without alpha is not measured at all.

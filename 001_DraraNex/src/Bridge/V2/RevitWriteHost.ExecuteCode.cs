@@ -18,7 +18,6 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using DraraNex.Bridge;
-using DraraNex.Bridge.V2;
 using DraraNex.Utils;
 
 namespace DraraNex.Bridge.V2;
@@ -41,7 +40,7 @@ public sealed partial class RevitWriteHost
 		// into the rejection.
 		if (CallbackChecks(app, m, host, out var status, out var message) is not Document document)
 		{
-			Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, status, message, true, true, null, null, null);
+			Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, status, message, true, true);
 			return;
 		}
 		UIDocument activeUIDocument = app.ActiveUIDocument;
@@ -63,7 +62,7 @@ public sealed partial class RevitWriteHost
 			};
 			if (refusal != null)
 			{
-				Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, "INTERNAL", $"snapshot failed, nothing ran ({m.SnapshotPolicy}, mode {snapshotStateInfo.Mode}): {refusal}", true, true, null, null, null);
+				Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, "INTERNAL", $"snapshot failed, nothing ran ({m.SnapshotPolicy}, mode {snapshotStateInfo.Mode}): {refusal}", true, true);
 				return;
 			}
 			try
@@ -79,7 +78,7 @@ public sealed partial class RevitWriteHost
 			}
 			catch (SnapshotException ex)
 			{
-				Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, "INTERNAL", "snapshot failed, nothing ran (" + m.SnapshotPolicy + "): " + ex.Message, true, true, null, null, null);
+				Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, "INTERNAL", "snapshot failed, nothing ran (" + m.SnapshotPolicy + "): " + ex.Message, true, true);
 				return;
 			}
 		}
@@ -109,7 +108,7 @@ public sealed partial class RevitWriteHost
 			catch (Exception ex)
 			{
 				// The snapshot already exists at this point, so the rejection still reports it.
-				Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, "INTERNAL", "the scope index could not be built, nothing ran: " + ex.Message, true, true, snapshotInfo, null, null);
+				Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, "INTERNAL", "the scope index could not be built, nothing ran: " + ex.Message, true, true, snapshotInfo);
 				return;
 			}
 		}
@@ -121,7 +120,7 @@ public sealed partial class RevitWriteHost
 		}
 		catch (Exception ex)
 		{
-			Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, "INTERNAL", "the views' cameras could not be read, nothing ran: " + ex.Message, true, true, snapshotInfo, null, null);
+			Reject(host, m.Id, m.CommandId, "execute", m.Document, m.Host, "INTERNAL", "the views' cameras could not be read, nothing ran: " + ex.Message, true, true, snapshotInfo);
 			return;
 		}
 		List<string> notes = new List<string>();
@@ -163,7 +162,7 @@ public sealed partial class RevitWriteHost
 					// The script receives the document and the UI document, runs under the
 					// command's time budget, and has its returned value serialized through the
 					// callback. Exceptions thrown by Run become a RUNTIME_ERROR result.
-					run = CSharpCompiler.Run(compiled.Image, new object[] { document, activeUIDocument }, m.TimeBudgetMs, (object value) =>
+					run = CSharpCompiler.Run(compiled.Image, new object[] { document, activeUIDocument }, m.TimeBudgetMs, value =>
 					{
 						(json, jsonTruncated) = SerializeResult(value);
 					}, compiled.Pdb, RevitLibraryFamilies.Hooks(document, m.Consents));
@@ -324,14 +323,14 @@ public sealed partial class RevitWriteHost
 			// Camera records are checked again after the commit. Those saved without an undo step
 			// are the only reason a silent commit still counts as a document change.
 			keep = cameraGuard.CheckSaved(document, keep);
-			List<CadV2Views.CameraRecord> savedWithoutUndo = keep.Where((CadV2Views.CameraRecord r) => r.SavedWithoutUndo).ToList();
-			foreach (CadV2Views.CameraRecord camera in keep.Where((CadV2Views.CameraRecord r) => r.Saved))
+			List<CadV2Views.CameraRecord> savedWithoutUndo = keep.Where(r => r.SavedWithoutUndo).ToList();
+			foreach (CadV2Views.CameraRecord camera in keep.Where(r => r.Saved))
 			{
 				notes.Add($"camera of \"{camera.Name}\" ({camera.ViewId}) moved and saved, without a Revit undo step: cad_undo sets it back from the host's record");
 			}
 			// A camera that did not stay saved gets a session-only note, unless an earlier note
 			// already names it.
-			foreach (CadV2Views.CameraRecord camera in keep.Where((CadV2Views.CameraRecord r) => !r.Saved && !notes.Any((string n) => n.Contains("\"" + r.Name + "\"", StringComparison.Ordinal))))
+			foreach (CadV2Views.CameraRecord camera in keep.Where(r => !r.Saved && !notes.Any(n => n.Contains("\"" + r.Name + "\"", StringComparison.Ordinal))))
 			{
 				notes.Add("camera of \"" + camera.Name + "\" moved for this session only (Revit did not keep it saved)");
 			}
@@ -388,7 +387,7 @@ public sealed partial class RevitWriteHost
 			}
 			else
 			{
-				foreach (CadV2Views.CameraRecord camera in keep.Where((CadV2Views.CameraRecord r) => r.Saved))
+				foreach (CadV2Views.CameraRecord camera in keep.Where(r => r.Saved))
 				{
 					notes.Add($"camera of \"{camera.Name}\" ({camera.ViewId}) moved and saved");
 				}
@@ -427,8 +426,8 @@ public sealed partial class RevitWriteHost
 				// Modified ids are kept only when they are physical elements, each with its
 				// category. Deleted ids are kept only when they appear in the index taken before
 				// the run. For example, a deleted id that was not in that index is ignored.
-				List<string> created = commitDiff.Added.Select((long id) => id.ToString(CultureInfo.InvariantCulture)).ToList();
-				List<PlanScope.Changed> modified = (from c in commitDiff.Modified.Select((long id) =>
+				List<string> created = commitDiff.Added.Select(id => id.ToString(CultureInfo.InvariantCulture)).ToList();
+				List<PlanScope.Changed> modified = (from c in commitDiff.Modified.Select(id =>
 					{
 						if (!Physical(document, id, out var category))
 						{
@@ -516,14 +515,13 @@ public sealed partial class RevitWriteHost
 				transactionGroup.Dispose();
 				_planCreated.Record(key, m.PlanId, createdPairs);
 			}
-			foreach (CadV2Views.CameraRecord camera in keep.Where((CadV2Views.CameraRecord r) => r.Saved))
+			foreach (CadV2Views.CameraRecord camera in keep.Where(r => r.Saved))
 			{
 				notes.Add($"camera of \"{camera.Name}\" ({camera.ViewId}) moved and saved");
 			}
-			string detail = string.Empty;
 			// Changes builds the changed set and its summary text. An empty summary means that no
 			// physical element changed.
-			ChangedSet changed = Changes(document, commitDiff, out detail);
+			ChangedSet changed = Changes(document, commitDiff, out string detail);
 			string changedText = ((detail.Length != 0) ? detail : "no physical model element changed");
 			string warnings = ((failureCollector.Warnings.Count == 0) ? "" : $"; {failureCollector.Warnings.Count} Revit warning(s) removed: {string.Join(" | ", failureCollector.Warnings.Take(3))}");
 			payload = new ReceiptPayload
@@ -554,7 +552,7 @@ public sealed partial class RevitWriteHost
 		// the message.
 		if (viewTarget.HasValue && payload.Status == "succeeded")
 		{
-			payload = payload.WithMessage(CadV2Views.WithNotes(new string[1] { RevitViews.Activate(app, viewTarget.Value) }, payload.Message ?? ""), null);
+			payload = payload.WithMessage(CadV2Views.WithNotes(new[] { RevitViews.Activate(app, viewTarget.Value) }, payload.Message ?? ""), null);
 		}
 		Finish(m, host, payload, stopwatch, run, compiled, snapshotInfo);
 	}
@@ -605,7 +603,7 @@ public sealed partial class RevitWriteHost
 		{
 			return true;
 		}
-		notes.Add("the camera of " + string.Join(", ", notBack.Take(4).Select((string n) => "\"" + n + "\"")) + " could not be set back; check the view");
+		notes.Add("the camera of " + string.Join(", ", notBack.Take(4).Select(n => "\"" + n + "\"")) + " could not be set back; check the view");
 		return false;
 	}
 

@@ -378,14 +378,12 @@ public sealed partial class RevitWriteHost
             // Revit's undo does not set view cameras back: set the cameras of
             // the undone and camera-only commands back from the host's record,
             // noting any that could not be set back.
-            List<string>? undone;
             lock (_lock)
                 records = UndoCameras(run.Undone.Concat(entry.CameraOnly.Select(e => e.CommandId)));
             // With cameras to set back, the receipt is sent from the queued action after the
             // set-back and the method returns here; without them, it is sent below straight away.
             if (records.Count > 0)
             {
-                var done1 = done;
                 var trackKey = run.TrackKey;
                 Enqueue(app =>
                 {
@@ -397,7 +395,7 @@ public sealed partial class RevitWriteHost
                         // changed, a note is added and nothing is set back.
                         notes = doc != null && Key(doc) == trackKey
                             ? RevitViews.Reinstate(doc, records!)
-                            : [("the cameras were not set back: the document is no longer active")];
+                            : ["the cameras were not set back: the document is no longer active"];
                     }
                     catch (Exception ex) { notes = new List<string> { "the cameras could not be set back: " + ex.Message }; }
                     // Camera-only commands are marked undone only here, after the set-back
@@ -407,8 +405,8 @@ public sealed partial class RevitWriteHost
                             _undoneCommands.Add(id.CommandId);
                     // Merges the undone commands with the camera-only ones and removes duplicates
                     // for the final receipt.
-                    undone = (done1.Undone ?? []).Concat(entry.CameraOnly.Select(e => e.CommandId)).Distinct(StringComparer.Ordinal).ToList();
-                    var final = done1.WithMessage(CadV2Views.WithNotes(notes, done1.Message ?? ""), undone);
+                    var undone = (done.Undone ?? []).Concat(entry.CameraOnly.Select(e => e.CommandId)).Distinct(StringComparer.Ordinal).ToList();
+                    var final = done.WithMessage(CadV2Views.WithNotes(notes, done.Message ?? ""), undone);
                     DevBuildLog.Write($"v2 undo {entry.M.CommandId} {final.Status} documentChanged={final.DocumentChanged?.ToString() ?? "null"}: undone [{string.Join(", ", undone)}]: {final.Message}");
                     SendReceipt(entry.M, entry.Host, final, true, true);
                 });

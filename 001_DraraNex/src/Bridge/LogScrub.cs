@@ -53,7 +53,7 @@ public static class LogScrub
         (Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "%LOCALAPPDATA%"),
         (Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "%APPDATA%"),
         (Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "%DOCUMENTS%"),
-        (Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "%USERPROFILE%")));
+        (Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ProfileMark)));
 
     public static string Line(string text) => Line(text, ThisUser.Value);
 

@@ -38,23 +38,23 @@ namespace DraraNex.Bridge.V2
             // descendIntoTrivia set.
             if (root.ContainsDirectives)
                 foreach (var directive in root.DescendantNodes(descendIntoTrivia: true).OfType<DirectiveTriviaSyntax>())
-                    Ref("preprocessor", directive, directive.ToString().Trim(), findings);
+                    Refuse("preprocessor", directive, directive.ToString().Trim(), findings);
             // Each token is checked once by kind, so a keyword is refused wherever it appears. The
             // match is the keyword text, not the parent node, so two `unsafe` blocks collapse into
             // one finding in Dedupe.
             foreach (var token in root.DescendantTokens())
                 switch (token.Kind())
                 {
-                    case SyntaxKind.UnsafeKeyword: Ref("unsafe", token.Parent, "unsafe", findings); break;
-                    case SyntaxKind.FixedKeyword: Ref("unsafe", token.Parent, "fixed", findings); break;
-                    case SyntaxKind.StackAllocKeyword: Ref("unsafe", token.Parent, "stackalloc", findings); break;
-                    case SyntaxKind.ExternKeyword: Ref("P/Invoke", token.Parent, "extern", findings); break;
-                    case SyntaxKind.GotoKeyword: Ref("unbounded control flow", token.Parent, "goto", findings); break;
+                    case SyntaxKind.UnsafeKeyword: Refuse("unsafe", token.Parent, "unsafe", findings); break;
+                    case SyntaxKind.FixedKeyword: Refuse("unsafe", token.Parent, "fixed", findings); break;
+                    case SyntaxKind.StackAllocKeyword: Refuse("unsafe", token.Parent, "stackalloc", findings); break;
+                    case SyntaxKind.ExternKeyword: Refuse("P/Invoke", token.Parent, "extern", findings); break;
+                    case SyntaxKind.GotoKeyword: Refuse("unbounded control flow", token.Parent, "goto", findings); break;
                     // async, await and lock all fall under the threading rule but carry different
                     // matches, so a program using all three yields three findings.
-                    case SyntaxKind.AsyncKeyword: Ref("threading", token.Parent, "async", findings); break;
-                    case SyntaxKind.AwaitKeyword: Ref("threading", token.Parent, "await", findings); break;
-                    case SyntaxKind.LockKeyword: Ref("threading", token.Parent, "lock", findings); break;
+                    case SyntaxKind.AsyncKeyword: Refuse("threading", token.Parent, "async", findings); break;
+                    case SyntaxKind.AwaitKeyword: Refuse("threading", token.Parent, "await", findings); break;
+                    case SyntaxKind.LockKeyword: Refuse("threading", token.Parent, "lock", findings); break;
                     // __arglist, __makeref, __reftype and __refvalue reach raw typed references
                     case SyntaxKind.ArgListKeyword:
                     case SyntaxKind.MakeRefKeyword:
@@ -62,7 +62,7 @@ namespace DraraNex.Bridge.V2
                     case SyntaxKind.RefValueKeyword:
                         // token.Text is the keyword's own spelling, so each of the four keywords
                         // used gets its own finding under the unsafe rule.
-                        Ref("unsafe", token.Parent, token.Text, findings);
+                        Refuse("unsafe", token.Parent, token.Text, findings);
                         break;
                     // `dynamic` and `await` need no using directive, so under semantic analysis
                     // they can be plain type names and still reach every member of whatever they
@@ -72,9 +72,9 @@ namespace DraraNex.Bridge.V2
                         // declared as `int dynamic = 0;` has a variable declarator as the token's
                         // parent and passes, while a use of that name as an expression is refused.
                         if (token.ValueText == "dynamic" && token.Parent is IdentifierNameSyntax)
-                            Ref("dynamic", token.Parent, "dynamic", findings);
+                            Refuse("dynamic", token.Parent, "dynamic", findings);
                         else if (token.ValueText == "await" && token.Parent is IdentifierNameSyntax)
-                            Ref("threading", token.Parent, "await", findings);
+                            Refuse("threading", token.Parent, "await", findings);
                         break;
                 }
             // This walk does not enter trivia, so qualified names written in comments or disabled
@@ -87,8 +87,8 @@ namespace DraraNex.Bridge.V2
                 {
                     // Pointer and function pointer types are refused by syntax alone, with the
                     // whole type text as the match, for example `int*` or `delegate*<void>`.
-                    case PointerTypeSyntax: Ref("unsafe", node, findings: findings); break;
-                    case FunctionPointerTypeSyntax: Ref("unsafe", node, findings: findings); break;
+                    case PointerTypeSyntax: Refuse("unsafe", node, findings: findings); break;
+                    case FunctionPointerTypeSyntax: Refuse("unsafe", node, findings: findings); break;
                     case AttributeSyntax attribute:
                         // Every occurrence of `Attribute` is removed from the written name, so
                         // `DllImport`, `DllImportAttribute` and
@@ -97,7 +97,7 @@ namespace DraraNex.Bridge.V2
                         var attributeName = attribute.Name.ToString().Replace("Attribute", "", StringComparison.Ordinal);
                         if (attributeName.EndsWith("DllImport", StringComparison.Ordinal)
                             || attributeName.EndsWith("LibraryImport", StringComparison.Ordinal))
-                            Ref("P/Invoke", node, findings: findings);
+                            Refuse("P/Invoke", node, findings: findings);
                         break;
                     // Only the outermost qualified name is checked. In `System.IO.File`, the inner
                     // `System.IO` is skipped, so one spelling yields one finding.
@@ -1146,7 +1146,7 @@ namespace DraraNex.Bridge.V2
         };
 
         /// <summary>A finding this pass names itself, for its own messages.</summary>
-        static void Ref(string rule, SyntaxNode node, string? match = null, List<ScreenFinding>? findings = null)
+        static void Refuse(string rule, SyntaxNode node, string? match = null, List<ScreenFinding>? findings = null)
             => findings!.Add(new ScreenFinding(rule, Short(match ?? node.ToString())));
     }
 }

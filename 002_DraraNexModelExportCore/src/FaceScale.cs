@@ -52,18 +52,18 @@ namespace DraraNex.ModelExport.Core
 
             // Degenerate triangles are dropped here, so they add neither area nor weight to the
             // averages.
-            var m = new List<(double A, double U, double V, double Skew)>(triangles.Count);
+            var measures = new List<(double A, double U, double V, double Skew)>(triangles.Count);
             foreach (var (a, b, c) in triangles)
                 if (Measure(points[a], points[b], points[c], uvs[a], uvs[b], uvs[c]) is { } t)
-                    m.Add(t);
+                    measures.Add(t);
 
             // All triangles degenerate, or no triangles at all, leaves area at zero; the negated
             // test also turns away NaN.
-            var area = m.Sum(m => m.A);
+            var area = measures.Sum(m => m.A);
             if (!(area > 0)) return null;
 
             double Mean(Func<(double A, double U, double V, double Skew), double> pick)
-                => m.Sum(x => x.A * pick(x)) / area;
+                => measures.Sum(x => x.A * pick(x)) / area;
 
             var u = Mean(x => x.U);
             var v = Mean(x => x.V);
@@ -72,7 +72,7 @@ namespace DraraNex.ModelExport.Core
 
             // The area of the triangles that stray from the average by more
             // than the tolerance in any measure.
-            var stray = m.Where(m => Math.Abs(m.U / u - 1) > Tolerance || Math.Abs(m.V / v - 1) > Tolerance || Math.Abs(m.Skew - skew) > Tolerance).Sum(m => m.A);
+            var stray = measures.Where(m => Math.Abs(m.U / u - 1) > Tolerance || Math.Abs(m.V / v - 1) > Tolerance || Math.Abs(m.Skew - skew) > Tolerance).Sum(m => m.A);
 
             // Stray triangles may hold at most 1% of the area; with 100 sq ft in all, 1.5 sq ft of
             // stray triangles already returns null.

@@ -16,7 +16,7 @@ using System.Text;
 namespace CyriTra;
 
 /// <summary>
-/// One rule the editor refused: the family that named it (§2.5), the finding, and the
+/// One rule the editor refused: the family that named it, the finding, and the
 /// grammar-specific tail the caller adds to the Hint line.
 /// </summary>
 public sealed record PolicyFinding(string Rule, string Match, string Hint, PolicyLayer Layer, string Why);
@@ -55,18 +55,18 @@ public sealed class PolicyResult
     public string RefusalText() => CodePolicy.RefusalText(Refusals);
 }
 
-/// <summary>The embedded policy data could not be loaded or trusted as intact (§2.8).</summary>
+/// <summary>The embedded policy data could not be loaded or trusted as intact.</summary>
 public sealed class PolicyDataException : Exception
 {
     public PolicyDataException(string message) : base(message) { }
 }
 
 /// <summary>
-/// The embedded policy data version 1: the mode per host, the .NET surface, the §2.3.3
-/// surface header verbatim, the host sets, the §2.2 helper set, the §2.7.2
-/// event-handler parameter rule, the §2.9 slots of every rule, the two-line refusal the
+/// The embedded policy data version 1: the mode per host, the .NET surface, the
+/// surface header verbatim, the host sets, the helper set, the
+/// event-handler parameter rule, the slots of every rule, the two-line refusal the
 /// generated handler emits, and the allow-lists. <see cref="Load"/> parses and verifies a
-/// document; the plugin loads exactly the embedded one (§2.8), the harness loads the
+/// document; the plugin loads exactly the embedded one, the harness loads the
 /// neighbour one so an edit can be proven in effect.
 /// </summary>
 public sealed class PolicyData
@@ -93,7 +93,7 @@ public sealed class PolicyData
     public IReadOnlyCollection<string> CapabilityIds =>
         Gated.Values.Select(g => g.Item1).Distinct(StringComparer.Ordinal).ToArray();
 
-    // The .NET surface (§2.3.3) — layer 2's denominator made data.
+    // The .NET surface — layer 2's denominator made data.
     internal HashSet<string> NetNamespaces = new(StringComparer.Ordinal);
     internal HashSet<string> NetTypes = new(StringComparer.Ordinal);
     internal HashSet<string> NetDelegates = new(StringComparer.Ordinal);
@@ -107,16 +107,16 @@ public sealed class PolicyData
     internal Dictionary<string, string> NetHints = new(StringComparer.Ordinal);
     internal string DefaultHint = string.Empty;
 
-    // The refusal the generated handler emits (§2.7).
+    // The refusal the generated handler emits.
     internal string GeneratedNamespace = string.Empty;
     internal string EntryType = string.Empty;
     internal string GeneratedHint = string.Empty;
 
-    // What a host publishes from generated code (§2.10.2 spec_executor).
+    // What a host publishes from generated code (spec_executor).
     internal string[] HostNamespaces = Array.Empty<string>();
     internal string ApiName = string.Empty;
 
-    // The on-canvas shadow scope (§2.7.4).
+    // The on-canvas shadow scope.
     internal HashSet<PolicyLayer> ShadowLayers = new();
     internal HashSet<string> Helpers = new(StringComparer.Ordinal);
     /// <summary>
@@ -135,7 +135,7 @@ public sealed class PolicyData
 
     /// <summary>
     /// Every name the gate records a finding on, with the grammar part it belongs to —
-    /// the surface the surface test certifies against the shipped API (§2.6).
+    /// the surface the surface test certifies against the shipped API.
     /// </summary>
     public IEnumerable<(string Part, string Token)> NamedSymbols()
     {
@@ -176,7 +176,7 @@ public sealed class PolicyData
 
     /// <summary>
     /// The policy data embedded in this assembly, loaded once per host kind. A broken
-    /// document is fatal by design: a gate without its data must refuse, not admit (§2.8).
+    /// document is fatal by design: a gate without its data must refuse, not admit.
     /// </summary>
     public static PolicyData Embedded(string hostKind)
     {

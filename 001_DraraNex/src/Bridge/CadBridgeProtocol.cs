@@ -31,7 +31,7 @@ public static class CadBridgeProtocol
     public static bool TryParseClientReady(string? message, DateTimeOffset now, out ClientReady? ready, out string error)
     {
         ready = null;
-        if (!TryEnvelope(message, now, out var root, out var type, out var id, out error))
+        if (!TryEnvelope(message, now, out _, out var type, out var id, out error))
             return false;
         if (type != ClientReadyType)
         {

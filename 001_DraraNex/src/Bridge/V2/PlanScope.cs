@@ -833,7 +833,7 @@ public static class PlanScope
         /// and never above the budget.
         /// </summary>
         public static int RunBudget(int budgetMs, long elapsedMs) =>
-            (int)Math.Clamp((long)budgetMs - elapsedMs, 0L, budgetMs);
+            (int)Math.Clamp(budgetMs - elapsedMs, 0L, budgetMs);
 
         /// <summary>
         /// The second run's eligibility: the elapsed time plus the first run's measured time fits the budget.
@@ -850,7 +850,7 @@ public static class PlanScope
         {
             // With a budget of 10000, 6000 elapsed and 1500 of fingerprints, 2500 remains. A 2000
             // ms first run fits and 2500 is returned, while a 3000 ms first run returns null.
-            var remaining = (long)budgetMs - elapsedMs - fingerprintMs;
+            var remaining = budgetMs - elapsedMs - fingerprintMs;
             // A first run measured at zero still needs at least one millisecond left. The cap at
             // budgetMs takes effect only when elapsed and fingerprint times sum to less than zero.
             return remaining >= Math.Max(1L, run1Ms) ? (int)Math.Min(remaining, budgetMs) : null;

@@ -190,7 +190,7 @@ internal static class TypeCap
                             var colon = arguments.Arguments[argument].NameColon;
                             if (colon is not null)
                             {
-                                var name = ((SimpleNameSyntax)colon.Name).Identifier.ValueText;
+                                var name = colon.Name.Identifier.ValueText;
                                 for (var parameter = 0; parameter < method.Parameters.Length; parameter++)
                                 {
                                     if (method.Parameters[parameter].Name == name)
